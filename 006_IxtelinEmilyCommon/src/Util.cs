@@ -1,0 +1,256 @@
+using System;
+using System.IO;
+
+using System.Diagnostics;
+
+using System.Management;
+using System.Reflection;
+using System.Xml;
+using System.Runtime.Serialization;
+using System.Xml.Linq;
+using System.Configuration;
+
+namespace Ixtelin.Emily.Common
+{
+    /// <summary>
+    /// Helper functions
+    /// </summary>
+    public class Util
+    {
+        private static readonly ILogger _logger = new Log4netLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+
+        /// <summary>
+        /// Returns in XML format the serialized 'dataItem' using a DataContractSerializer
+        /// </summary>
+        /// <param name="dataItem"></param>
+        /// <returns></returns>
+        public static string GetDataContractAsXmlString(object dataItem)
+        {
+            string result = string.Empty;
+
+            try
+            {
+                using (MemoryStream stream = new MemoryStream())
+                {
+                    // settings for serializing returns
+                    XmlWriterSettings settings = new XmlWriterSettings()
+                    {
+                        Indent = true,
+                        IndentChars = " "
+                    };
+
+                    using (XmlWriter xw = XmlWriter.Create(stream, settings))
+                    {
+                        // Uses the runtime type of dataItem, so derived types serialize their own
+                        // contract. A null dataItem throws here and the method returns the empty
+                        // string.
+                        DataContractSerializer dcs = new DataContractSerializer(dataItem.GetType());
+                        dcs.WriteObject(xw, dataItem);
+                        xw.Flush();
+                        // The data must be flushed and the stream rewound before reading, or the
+                        // reader would start at the end and return nothing.
+                        stream.Position = 0;
+                        StreamReader sr = new StreamReader(stream);
+                        result = sr.ReadToEnd();
+                    }
+                }
+            }
+            catch
+            {
+                // Any serialization failure returns the empty string and is not logged.
+                result = string.Empty;
+            }
+
+            return result;
+        }
+
+
+        /// <summary>
+        /// Gets the file path of this process
+        /// </summary>
+        /// <returns></returns>
+        public static string GetProcessExeName()
+        {
+            return Process.GetCurrentProcess().MainModule.FileName;
+        }
+
+        static char[] directorySeparators = new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
+        public static string LastDirectoryName(string directoryName)
+        {
+            string result = String.Empty;
+            if (!String.IsNullOrEmpty(directoryName))
+            {
+                // Both separator kinds are accepted and empty segments are dropped, so "C:\a\b\"
+                // gives "b".
+                string[] directoryList = directoryName.Split(directorySeparators, StringSplitOptions.RemoveEmptyEntries);
+                if (directoryList.Length > 0) result = directoryList[directoryList.Length - 1]; // last directory name
+            }
+            return result;
+        }
+
+
+        private static string getParameter(string settingKey, object settingDefault)
+        {
+            // The default's text is also what the typed overloads parse when the key is missing,
+            // so a bool default round-trips as "True" or "False".
+            string retVal = settingDefault.ToString();
+
+            string v = System.Configuration.ConfigurationManager.AppSettings[settingKey];
+
+            if (v == null)
+            {
+                // This placeholder is used only in the debug log; when the key is missing, the
+                // value returned is the default.
+                v = @"<none>";
+            }
+            else
+            {
+                retVal = v;
+            }
+
+            _logger.Debug(@"params {0} {1} {2} {3}", settingKey, settingDefault, v, retVal);
+
+            return retVal;
+        }
+
+        public static bool GetAppSetting(string settingKey, bool settingDefault)
+        {
+            bool retVal = settingDefault;
+
+            string v = getParameter(settingKey, settingDefault);
+
+            // Setting text that will not parse falls back to the default, so a bad config value
+            // never throws.
+            if (!bool.TryParse(v, out retVal))
+            {
+                retVal = settingDefault;
+            }
+
+            return retVal;
+        }
+
+        public static int GetAppSetting(string settingKey, int settingDefault)
+        {
+            int retVal = settingDefault;
+
+            string v = getParameter(settingKey, settingDefault);
+
+            if (!int.TryParse(v, out retVal))
+            {
+                retVal = settingDefault;
+            }
+
+            return retVal;
+        }
+
+        public static string GetAppSetting(string settingKey, string settingDefault)
+        {
+
+            string retVal =  getParameter(settingKey, settingDefault);
+
+            return retVal;
+        }
+
+
+        public static string GetSystemSignature()
+        {
+            try
+            {
+                string systemName = GetSystemName();
+                string manufSerNum = GetSystemSerialNumber();
+                // Prefers an IP-enabled adapter and only then falls back to any adapter that has a
+                // MAC address.
+                string macAddr = GetMACAddress(true);
+                if (string.IsNullOrEmpty(macAddr))
+                {
+                    macAddr = GetMACAddress(false);
+                }
+
+                return new XDocument(new XDeclaration("1.0", "utf-8", "yes"),
+                     new XElement("system", new XElement("name", systemName), new XElement("serialnumber", manufSerNum), new XElement("macaddress", macAddr))).ToString();
+            }
+            catch (Exception)
+            {
+                return string.Empty;
+            }
+        }
+
+        private static string GetSystemName()
+        {
+            return GetMgmtPropertyValue("Win32_ComputerSystem", "Name");
+        }
+
+        private static string GetSystemSerialNumber()
+        {
+            return GetMgmtPropertyValue(@"Win32_BIOS", @"SerialNumber");
+        }
+
+        private static string GetPhysicalMediaSerialNumber()
+        {
+            return GetMgmtPropertyValue(@"Win32_PhysicalMedia", @"SerialNumber");
+        }
+
+        private static string GetMACAddress(bool bIPEnabled)
+        {
+            ManagementClass mcMgmtClass = new ManagementClass(@"Win32_NetworkAdapterConfiguration");
+            ManagementObjectCollection moc = mcMgmtClass.GetInstances();
+            string strret = string.Empty;
+            // Keeps the first adapter that matches and skips descriptions containing "VPN"
+            // (case-sensitive), but keeps looping so that every object gets disposed.
+            foreach (ManagementObject objmc in moc)
+            {
+                string sDesc = (string)objmc[@"Description"];
+                if (strret == string.Empty)
+                {
+                    bool bipe = (bool)objmc[@"IPEnabled"];
+                    object o = objmc[@"MACAddress"];
+                    if (!bIPEnabled || bipe)
+                    {
+                        if (sDesc.IndexOf(@"VPN", 0, StringComparison.InvariantCulture) == -1)
+                        {
+                            if (o != null)
+                            {
+                                strret = o.ToString();
+                            }
+                        }
+                    }
+                }
+                objmc.Dispose();
+            }
+            return strret;
+        }
+
+
+        /// <summary>
+        /// Returns the first instance whose property is not null. It returns the empty string when
+        /// no instance has a value or when the query or property lookup throws, and the failure is
+        /// logged.
+        /// </summary>
+        public static string GetMgmtPropertyValue(string strMgmtClass, string strPropertyName)
+        {
+            string result = string.Empty;
+
+            try
+            {
+                ManagementClass mcMgmtClass = new ManagementClass(strMgmtClass);
+                ManagementObjectCollection moc = mcMgmtClass.GetInstances();
+                foreach (ManagementObject objmc in moc)
+                {
+                    if (objmc.Properties[strPropertyName].Value != null)
+                    {
+                        result = objmc.Properties[strPropertyName].Value.ToString();
+                        break;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                _logger.Debug(@"Util::GetMgmtPropertyValue {0} {1} {2}", e.Message, strMgmtClass, strPropertyName);
+                result = string.Empty;
+            }
+
+
+            return result;
+        }
+    }
+}

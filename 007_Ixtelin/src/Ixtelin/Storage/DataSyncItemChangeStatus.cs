@@ -1,0 +1,12 @@
+namespace Ixtelin.Storage
+{
+    /// <summary>
+    /// Describes the kind of change made to a sync item.
+    /// </summary>
+    public enum DataSyncItemChangeStatus
+    {
+        Added,
+        Deleted,
+        Modified
+    }
+}

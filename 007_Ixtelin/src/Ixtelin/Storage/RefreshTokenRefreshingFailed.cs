@@ -1,0 +1,7 @@
+namespace Ixtelin.Storage
+{
+    /// <summary>
+    /// Takes no arguments, so the handler receives no failure details.
+    /// </summary>
+    public delegate void RefreshTokenRefreshingFailed();
+}

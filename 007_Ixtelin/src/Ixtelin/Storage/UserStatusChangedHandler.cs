@@ -1,0 +1,7 @@
+namespace Ixtelin.Storage
+{
+    /// <summary>
+    /// Receives the new AccountStatus value.
+    /// </summary>
+    public delegate void UserStatusChangedHandler(AccountStatus status);
+}
