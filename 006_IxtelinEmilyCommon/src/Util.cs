@@ -71,7 +71,9 @@ namespace Ixtelin.Emily.Common
         /// <returns></returns>
         public static string GetProcessExeName()
         {
-            return Process.GetCurrentProcess().MainModule.FileName;
+            // Under Mono the process module is the runtime; the program is the entry assembly.
+            Assembly entry = Assembly.GetEntryAssembly();
+            return entry != null ? entry.Location : Process.GetCurrentProcess().MainModule.FileName;
         }
 
         static char[] directorySeparators = new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
