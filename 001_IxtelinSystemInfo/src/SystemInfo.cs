@@ -160,15 +160,15 @@ namespace Ixtelin.SystemInfo
             {
                 StorageSpecification spec = new StorageSpecification();
 
-                spec.UserPreference = Ixtelin.Storage.Storage_UserPreference.Current;
+                spec.UserPreference = Ixtelin.Storage.Storage_UserPreference.PerUser;
                 spec.Project = Ixtelin.Emily.Common.Singleton<Ixtelin.Storage.MainStorage>.Instance.Project;
                 // Save and load both go through this specification, so snapshots are kept in this
                 // folder.
                 spec.ProjectFolder = "SysDevInfo\\SystemInfo";
                 // Local copy first on load and local only on save, which keeps the snapshot on
                 // this machine.
-                spec.LoadPreference = Ixtelin.Storage.Storage_LoadPreference.LocalFirst;
-                spec.SavePreference = Ixtelin.Storage.Storage_SavePreference.SaveToLocal;
+                spec.LoadPreference = Ixtelin.Storage.Storage_LoadPreference.LocalOnly;
+                spec.SavePreference = Ixtelin.Storage.Storage_SavePreference.LocalOnly;
 
                 return spec;
             }

@@ -8,10 +8,10 @@ namespace Ixtelin.SystemInfo
     {
         public static StorageSpecification Spec = new StorageSpecification()
         {
-            UserPreference = Storage_UserPreference.CurrentWindowsUser,
+            UserPreference = Storage_UserPreference.PerUser,
             Project = Storage_Project.VirtualStoreFolder,
             ProjectFolder = @"SysDevInfo\Setting",
-            LoadPreference = Storage_LoadPreference.IfNewerThanAppIdle,
+            LoadPreference = Storage_LoadPreference.MostRecent,
             SavePreference = Storage_SavePreference.WhenForced,
         };
         static private string DefaultSettingsFileName = "SystemInfoSettings.xml";

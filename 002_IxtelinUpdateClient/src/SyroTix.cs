@@ -278,7 +278,7 @@ namespace Ixtelin.UpdateClient
                 {
                     _logger.Debug(@"{0} - Updating Work item for this module: {1} to have no actions and successful intial status.", MethodBase.GetCurrentMethod().Name, moduleName); // to my log.
                     item.UpdateAction = UpdaterWorkAction.None;
-                    item.UpdateResult = UpdaterWorkResult.Successful;
+                    item.UpdateResult = UpdaterWorkResult.Succeeded;
                     retVal = true;
                 }
             }
@@ -886,7 +886,7 @@ namespace Ixtelin.UpdateClient
                         // define the storage they chose at this time, though will taint the library and
                         // throw into fits of found/not found. Just make sure
                         StorageSpecification spec = new StorageSpecification();
-                        spec.UserPreference = Storage_UserPreference.Local;
+                        spec.UserPreference = Storage_UserPreference.AllUsers;
                         spec.ProjectFolder = @"RzRazor";
 
                         // get the srcX.xxx and dstY.yyy as expanded path filenames.
@@ -1801,7 +1801,7 @@ namespace Ixtelin.UpdateClient
             {
                 List<UpdaterWorkItem> completeList = (
                     from p in workList.WorkList
-                    where ((p.UpdateResult == UpdaterWorkResult.Successful) ||
+                    where ((p.UpdateResult == UpdaterWorkResult.Succeeded) ||
                            (p.UpdateResult == UpdaterWorkResult.Complete))
                     select p).ToList();
 
@@ -1809,7 +1809,7 @@ namespace Ixtelin.UpdateClient
                 workList.WorkList = completeList;
                 workList.UpdatesCompleted = 0;
                 workList.UpdatesRequired = 0;
-                workList.UpdateResult = UpdaterOverallResult.Successful;
+                workList.UpdateResult = UpdaterOverallResult.Succeeded;
                 UpdaterWorkList.Current = workList;
             }
         }

@@ -30,7 +30,7 @@ namespace Ixtelin.WoWAddOnSyncing
 			// local copy.
 			if( loadedObject != null )
 			{
-				if( spec001.LoadResultLocal != Storage_LoadResult.Storage_LoadResult_AVAILABLE )
+				if( spec001.LoadResultLocal != Storage_LoadResult.Success )
 					loadedObject.SaveStorage( spec001, defaultSettingName );
 
 				return loadedObject;
@@ -54,11 +54,11 @@ namespace Ixtelin.WoWAddOnSyncing
 		private static string defaultSettingName = "WoWSyncSettings.xml";
 		public static StorageSpecification spec001 = new StorageSpecification()
         {
-            UserPreference = Storage_UserPreference.Storage_UserPreference_DEFAULT,
-            Project = Storage_Project.Storage_Project_Emily,
+            UserPreference = Storage_UserPreference.PerUser,
+            Project = Storage_Project.Emily,
             ProjectFolder = @"WoWSync\Naga",
-            LoadPreference = Storage_LoadPreference.Storage_LoadPreference_LOCAL_THEN_INSTALLED,
-            SavePreference = Storage_SavePreference.Storage_SavePreference_LOCAL,
+            LoadPreference = Storage_LoadPreference.LocalOnly,
+            SavePreference = Storage_SavePreference.LocalOnly,
         };
 	}
 
@@ -152,11 +152,11 @@ namespace Ixtelin.WoWAddOnSyncing
 		/// </summary>
 		private static StorageSpecification spec001 = new StorageSpecification()
         {
-            UserPreference = Storage_UserPreference.Storage_UserPreference_DEFAULT,
-            Project = Storage_Project.Storage_Project_Emily,
+            UserPreference = Storage_UserPreference.PerUser,
+            Project = Storage_Project.Emily,
             ProjectFolder = @"WoWSync\Naga",
-            LoadPreference = Storage_LoadPreference.Storage_LoadPreference_ANYWHERE_THEN_INSTALLED,
-            SavePreference = Storage_SavePreference.Storage_SavePreference_LOCAL,
+            LoadPreference = Storage_LoadPreference.MostRecent,
+            SavePreference = Storage_SavePreference.LocalOnly,
         };
 	}
 }

@@ -680,11 +680,11 @@ namespace Ixtelin.WoWAddOnSyncing
 
 		private static StorageSpecification wowSyncSpec = new StorageSpecification()
 		{
-			UserPreference = Storage_UserPreference.Storage_UserPreference_DEFAULT,
-			Project = Storage_Project.Storage_Project_Emily,
+			UserPreference = Storage_UserPreference.PerUser,
+			Project = Storage_Project.Emily,
 			ProjectFolder = Properties.Resources.kWowSyncNagaStorageLocation,
-			LoadPreference = Storage_LoadPreference.Storage_LoadPreference_LOCAL_THEN_INSTALLED,
-			SavePreference = Storage_SavePreference.Storage_SavePreference_LOCAL,
+			LoadPreference = Storage_LoadPreference.LocalOnly,
+			SavePreference = Storage_SavePreference.LocalOnly,
 		};
 
 		/// <summary>
@@ -692,20 +692,20 @@ namespace Ixtelin.WoWAddOnSyncing
 		/// </summary>
 		private static StorageSpecification UpdateSpec = new StorageSpecification()
 		{
-			UserPreference = Storage_UserPreference.Storage_UserPreference_COMMON,
-			Project = Storage_Project.Storage_Project_Emily,
+			UserPreference = Storage_UserPreference.AllUsers,
+			Project = Storage_Project.Emily,
 			ProjectFolder = @"ProductUpdates",
-			LoadPreference = Storage_LoadPreference.Storage_LoadPreference_LOCAL_THEN_INSTALLED,
-			SavePreference = Storage_SavePreference.Storage_SavePreference_DEFAULT ,
+			LoadPreference = Storage_LoadPreference.LocalOnly,
+			SavePreference = Storage_SavePreference.LocalOnly ,
 		};
 
 		private static StorageSpecification wowInstallationSpec = new StorageSpecification()
 		{
-			UserPreference = Storage_UserPreference.Storage_UserPreference_DEFAULT,
-			Project = Storage_Project.Storage_Project_Emily,
+			UserPreference = Storage_UserPreference.PerUser,
+			Project = Storage_Project.Emily,
 			ProjectFolder = Properties.Resources.kWowSyncNagaStorageLocation,
-			LoadPreference = Storage_LoadPreference.Storage_LoadPreference_LOCAL_THEN_INSTALLED,
-			SavePreference = Storage_SavePreference.Storage_SavePreference_DEFAULT ,
+			LoadPreference = Storage_LoadPreference.LocalOnly,
+			SavePreference = Storage_SavePreference.LocalOnly ,
 		};
 
 	}

@@ -81,6 +81,20 @@ namespace Ixtelin.Emily.Common
             return instance;
         }
 
+        public static CLocalization Instance
+        {
+            get { return getInstance(); }
+        }
+
+        /// <summary>
+        /// The region phrase that registration requests carry: the current language's registration
+        /// code.
+        /// </summary>
+        public String COPRegionPhrase
+        {
+            get { return getLocaleRegisterCode(); }
+        }
+
         /// <summary>
         /// Public, so it can be called again to re-read the registry. Any failure is logged, and
         /// the current locale and culture keep their previous values.

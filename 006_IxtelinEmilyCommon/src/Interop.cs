@@ -432,7 +432,7 @@ namespace Ixtelin.Emily.Common
                     if (sDeviceInfo.dwProductId != pid) continue;
 
                     //Cast the device to the IFirmwareVersion interface
-                    var type = Type.GetTypeFromCLSID(new Guid("18DEB342-81FC-4A51-8D03-E023UD0298CA"));
+                    var type = Type.GetTypeFromCLSID(new Guid("18DEB342-81FC-4A51-8D03-E0230D0298CA"));
 
                     IntPtr iUnknown = System.Runtime.InteropServices.Marshal.GetIUnknownForObject(pDevice);
 

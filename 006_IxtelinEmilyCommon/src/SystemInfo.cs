@@ -209,6 +209,19 @@ namespace Ixtelin.Emily.Common
             return osVersion;
         }
         /// <summary>
+        /// This machine as the Platform that cloud requests carry.
+        /// </summary>
+        public Platform toPlatform()
+        {
+            return new Platform(Platforms.Windows, this);
+        }
+
+        public Platform __thisMachine
+        {
+            get { return toPlatform(); }
+        }
+
+        /// <summary>
         /// Convert to xml fragment
         /// </summary>
         /// <returns></returns>

@@ -76,6 +76,41 @@ namespace Ixtelin.Emily.Common
             return entry != null ? entry.Location : Process.GetCurrentProcess().MainModule.FileName;
         }
 
+        /// <summary>
+        /// Reads a DataContract XML file; null when the file is missing or cannot be read.
+        /// </summary>
+        public static T LoadFromXML<T>(string fileName) where T : class
+        {
+            try
+            {
+                if (!File.Exists(fileName))
+                    return null;
+                using (FileStream stream = File.OpenRead(fileName))
+                {
+                    return (T)new DataContractSerializer(typeof(T)).ReadObject(stream);
+                }
+            }
+            catch (Exception e)
+            {
+                _logger.Debug(@"Util::LoadFromXML {0} {1}", fileName, e.Message);
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The locale of the system and of the user, read through the framework so that they work
+        /// under Mono as well as on Windows.
+        /// </summary>
+        public static int GetSystemDefaultLCID()
+        {
+            return System.Globalization.CultureInfo.InstalledUICulture.LCID;
+        }
+
+        public static int GetUserDefaultLCID()
+        {
+            return System.Globalization.CultureInfo.CurrentCulture.LCID;
+        }
+
         static char[] directorySeparators = new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
         public static string LastDirectoryName(string directoryName)
         {

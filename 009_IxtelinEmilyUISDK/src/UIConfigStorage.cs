@@ -13,9 +13,9 @@ namespace Ixtelin.Emily.UISDK
 
         static private StorageSpecification _devicesStorageSpec = new StorageSpecification()
         {
-            SavePreference = Storage_SavePreference.Project_Only,
+            SavePreference = Storage_SavePreference.LocalOnly,
             Project = Storage_Project.Emily,
-            UserPreference = Storage_UserPreference.Current_User,
+            UserPreference = Storage_UserPreference.PerUser,
             ProjectFolder = _devicesFolderName
         };
 
@@ -25,7 +25,7 @@ namespace Ixtelin.Emily.UISDK
         /// </summary>
         static private StorageSpecification _devicesSpec = new StorageSpecification()
         {
-            UserPreference = Storage_UserPreference.All_Users, 
+            UserPreference = Storage_UserPreference.AllUsers, 
             Project = Storage_Project.Emily,
             ProjectFolder = _devicesFolderName,
         };
@@ -64,9 +64,9 @@ namespace Ixtelin.Emily.UISDK
 
             StorageSpecification storageSpec = new StorageSpecification()
             {
-                SavePreference = Storage_SavePreference.Project_Only,
+                SavePreference = Storage_SavePreference.LocalOnly,
                 Project = Storage_Project.Emily,
-                UserPreference = Storage_UserPreference.Current_User,
+                UserPreference = Storage_UserPreference.PerUser,
                 ProjectFolder = @"Devices\Jovi"
             };
 
@@ -99,9 +99,9 @@ namespace Ixtelin.Emily.UISDK
                     // scanned.
                     StorageSpecification storageSpec = new StorageSpecification()
                     {
-                        SavePreference = Storage_SavePreference.Project_Only,
+                        SavePreference = Storage_SavePreference.LocalOnly,
                         Project = Storage_Project.Emily,
-                        UserPreference = Storage_UserPreference.All_Users,
+                        UserPreference = Storage_UserPreference.AllUsers,
                         ProjectFolder = @"Devices\" + deviceDirInfo.Name
                     };
 

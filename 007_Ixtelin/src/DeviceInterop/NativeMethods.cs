@@ -2,7 +2,7 @@ namespace DeviceInterop {
     using System;
     using System.Runtime.InteropServices;
     
-    internal sealed class NativeMethods
+    internal sealed partial class NativeMethods
     {
         
         /// <summary>

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Globalization;
 using System.Xml.Linq;
 using Ixtelin;
-using Ixtelin.Platform;
 using Ixtelin.Emily.Common;
 using Ixtelin.Storage;
 using System.Net;
@@ -18,7 +17,7 @@ namespace Ixtelin.Storage
     /// get/set except Description and ReleaseNotes, which return a cleaned copy of the stored
     /// original text.
     /// </summary>
-    public class IxtelinUpdate : IxtelinStorable
+    public partial class IxtelinUpdate : IxtelinStorable
     {
         /// <summary>
         /// Shared by every instance and set once in the static constructor, so logging works before
@@ -38,17 +37,17 @@ namespace Ixtelin.Storage
         private string _fileName;
         private ulong _fileSize;
         private bool _hideUpdateManager;
-        private Ixtelin.Platform.InstallationFlagType _installationFlag;
+        private InstallationFlagType _installationFlag;
         private ulong _installationPriority;
         private ulong _installationRetryFrequency;
-        private Ixtelin.Platform.InstallationRetryFrequencyUnitType _installationRetryFrequencyUnit;
+        private InstallationRetryFrequencyUnitType _installationRetryFrequencyUnit;
         private string _installerArguments;
         private string _installerRebootExitCode;
         private string _installerType;
         private string _locale;
         private string _moduleCategory;
         private string _moduleID;
-        private Ixtelin.Platform.ModuleReleaseStateType _moduleReleaseState;
+        private ModuleReleaseStateType _moduleReleaseState;
         private string _moduleType;
         private string _name;
         private string _originalFileName;
@@ -59,7 +58,7 @@ namespace Ixtelin.Storage
         private string _sku;
         private ulong _usbProductID;
         private ulong _usbVendorID;
-        private List<Ixtelin.Platform.RzVidPid> _usbVidPidList;
+        private List<RzVidPid> _usbVidPidList;
         private string _version;
         private string _versionString;
         private bool _hiddenFromUI;

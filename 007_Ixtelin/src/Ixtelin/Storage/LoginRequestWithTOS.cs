@@ -6,13 +6,15 @@ namespace Ixtelin.Storage
     /// Sign-in request carrying credentials, a terms-of-service consent token and read tokens.
     /// Nothing here validates or copies values; whatever a caller assigns is stored as given.
     /// </summary>
-    public class LoginRequestWithTOS
+    public class LoginRequestExWithTOS
     {
         private string _username;
         private string _password;
         private string _consenttoken;
         private List<string> _readtokens;
         private bool _iscached;
+
+        public LoginTypes Type { get; set; }
 
         public string Username
         {
@@ -73,12 +75,12 @@ namespace Ixtelin.Storage
         /// Only name and password start as empty strings; ConsentToken and ReadTokens stay null and
         /// IsCached stays false until set.
         /// </summary>
-        public LoginRequestWithTOS()
+        public LoginRequestExWithTOS()
         {
             this.Username = string.Empty;
             this.Password = string.Empty;
         }
-        public LoginRequestWithTOS(string username, string password, string consentToken, List<string> readTokens)
+        public LoginRequestExWithTOS(string username, string password, string consentToken, List<string> readTokens)
         {
             this.Username = username;
             this.Password = password;
@@ -89,7 +91,7 @@ namespace Ixtelin.Storage
             // ReadTokens; a null list stays null.
             this.ReadTokens = readTokens;
         }
-        public LoginRequestWithTOS(string username, string password, bool isCached, string consentToken, List<string> readTokens)
+        public LoginRequestExWithTOS(string username, string password, bool isCached, string consentToken, List<string> readTokens)
         {
             this.Username = username;
             this.Password = password;

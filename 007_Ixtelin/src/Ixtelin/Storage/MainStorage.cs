@@ -78,7 +78,7 @@ namespace Ixtelin.Storage
                         }
                         // Credentials that pass the saved-login check still get a login response,
                         // built with false as its last argument instead of true.
-                        if (IxtelinLogins.IsValidLogin(new SavedCredentials(loginRequestdata.Username, loginRequestdata.Password)))
+                        if (RzLogins.IsValidLogin(new SavedCredentials(loginRequestdata.Username, loginRequestdata.Password)))
                         {
                             return GetLoginResponseForEdenLogin(loginRequestdata.Username, document, false);
                         }

@@ -15,7 +15,7 @@ namespace Ixtelin.Storage
         [DataMember(Name = "UserName", Order = 11)]
         public string UserName
         {
-            get { return _username; }
+            get { return Convert.ToBase64String(Encoding.UTF8.GetBytes(_username ?? string.Empty)); }
             set { _username = Encoding.UTF8.GetString(Convert.FromBase64String(value)); }
         }
 

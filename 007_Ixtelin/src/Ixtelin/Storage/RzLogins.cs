@@ -21,7 +21,7 @@ namespace Ixtelin.Storage
         [DataMember(Name = "LastLoginUserName", Order = 11)]
         public string LastLoginUserName
         {
-            get { return _lastLoginUserName; }
+            get { return Convert.ToBase64String(Encoding.UTF8.GetBytes(_lastLoginUserName ?? string.Empty)); }
             set { _lastLoginUserName = Encoding.UTF8.GetString(Convert.FromBase64String(value)); }
         }
 
@@ -113,7 +113,7 @@ namespace Ixtelin.Storage
                     {
                         UserName = username,
                         StayLoggedIn = autologin && lastlogin == username,
-                        Mode = remember == @"False" ? AccountMode.Local : AccountMode.Online,
+                        Mode = remember == @"False" ? AccountMode.Offline : AccountMode.Online,
                         RootDirectory = string.Empty, // always empty since most of the time it is not used
                         LastLoginTime = minDateTime // apparently they are all off ... use the main node's version
                     };
@@ -197,7 +197,7 @@ namespace Ixtelin.Storage
 
         internal RzLogin findLogin(string username)
         {
-            RzLogin login = AllLogins.FirstOrDefault( e => e.UserName == username.Base64ToChar() );
+            RzLogin login = AllLogins.FirstOrDefault( e => e.UserName.Base64ToChar() == username.Base64ToChar() );
             return login;
         }
 
@@ -218,6 +218,15 @@ namespace Ixtelin.Storage
                 bool result = login == null ? false : login.StayLoggedIn;
                 return result;
             }
+        }
+
+        /// <summary>
+        /// True when the credentials are the saved ones of their user.
+        /// </summary>
+        internal static bool IsValidLogin(SavedCredentials credentials)
+        {
+            SavedCredentials saved = SavedCredentials.LoadCredentials();
+            return saved != null && string.Equals(saved.UserName, credentials.UserName, StringComparison.OrdinalIgnoreCase) && saved.Password == credentials.Password;
         }
 
         internal static readonly string RZLOGINS_FOLDER = @"Ixtelin";

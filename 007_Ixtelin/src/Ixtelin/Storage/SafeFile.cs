@@ -163,6 +163,41 @@ namespace Ixtelin.Storage
             }
         }
 
+        public static bool Exists(string filename)
+        {
+            return !string.IsNullOrEmpty(filename) && File.Exists(filename);
+        }
+
+        /// <summary>
+        /// The file's bytes, or null when it cannot be read.
+        /// </summary>
+        public static byte[] ReadAllBytes(string filename)
+        {
+            try
+            {
+                return File.ReadAllBytes(filename);
+            }
+            catch (Exception ex)
+            {
+                logger.Warn("ReadAllBytes {0}: {1}", filename, ex.Message);
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Deletes the file and the temporary and backup copies the writes leave behind.
+        /// </summary>
+        public static void SafeDelete(string filename)
+        {
+            if (string.IsNullOrEmpty(filename))
+                return;
+            foreach (string path in new[] { filename, filename + "." + "temp", filename + "." + "backup" })
+            {
+                try { File.Delete(path); }
+                catch (Exception ex) { logger.Warn("SafeDelete {0}: {1}", path, ex.Message); }
+            }
+        }
+
         public static bool FixPermissions(string filename)
         {
             string projectFolder = null;

@@ -7,6 +7,7 @@ namespace Ixtelin.Storage
     {
         LocalOnly,
         ServerImmediate,
-        ServerASync
+        ServerASync,
+        WhenForced
     }
 }

@@ -6,6 +6,7 @@ namespace Ixtelin.Storage
     public enum TosFormat
     {
         RTF,
-        HTML
+        HTML,
+        FileDownload
     }
 }

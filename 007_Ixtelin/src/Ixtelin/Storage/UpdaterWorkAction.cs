@@ -8,6 +8,9 @@ namespace Ixtelin.Storage
         None,
         Skip,
         Install,
-        Update
+        Update,
+        Download,
+        UpdateCached,
+        New
     }
 }

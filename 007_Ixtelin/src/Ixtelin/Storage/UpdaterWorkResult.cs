@@ -10,6 +10,7 @@ namespace Ixtelin.Storage
         Skipped,
         Failed,
         DownloadFailed,
-        InstallationFailed
+        InstallationFailed,
+        Complete
     }
 }

@@ -141,7 +141,7 @@ namespace Ixtelin.Storage
 
     // Delegates
     public delegate void AIOCreationCompleteDelegate(AIOCreationStatus status);
-    public delegate void AIOInstallCreateDelegate(AIOCreationFeedbackStatus createStatus);
+    public delegate void AIOInstallCreateDelegate(AIOCreationFeedback createStatus);
 
 
     public delegate void BigDataPushCompleteDelegate(BigDataPushStatus status);

@@ -78,7 +78,7 @@ namespace Ixtelin.Storage.QueryDevice
                 Logger.Info(StringResolver(34730), new object[0]);
                 // The request goes out before ReadVersion so that the read gets the reply to this
                 // request.
-                NativeMethods.SendRequest(null, this, this._getVolume);
+                NativeMethods.SendRequest(null, this, this._getFirmwareVersionEx);
                 result = NativeMethods.ReadVersion(strPid, ref revision, strMINum, out minor, this, out build, out major, strVid);
             }
             return result;
@@ -98,7 +98,7 @@ namespace Ixtelin.Storage.QueryDevice
             if (!string.IsNullOrEmpty(strVid) && !string.IsNullOrEmpty(strPid))
             {
                 Logger.Info(StringResolver(34779), new object[0]);
-                NativeMethods.SendRequest(null, this, this._readBySeqWithErrorHandling);
+                NativeMethods.SendRequest(null, this, this._readDockVersion);
                 result = NativeMethods.ReadVersion(strPid, ref revision, strMINum, out minor, this, out build, out major, strVid);
             }
             return result;
