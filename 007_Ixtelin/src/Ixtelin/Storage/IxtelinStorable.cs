@@ -71,7 +71,7 @@ namespace Ixtelin.Storage
         public static string Serialize(this object item)
         {
             StringBuilder text = new StringBuilder();
-            using (var writer = System.Xml.XmlWriter.Create(text, new System.Xml.XmlWriterSettings { Indent = true }))
+            using (var writer = System.Xml.XmlWriter.Create(text, new System.Xml.XmlWriterSettings { Indent = true, OmitXmlDeclaration = true }))
             {
                 new DataContractSerializer(item.GetType()).WriteObject(writer, item);
             }
