@@ -64,6 +64,8 @@ namespace Ixtelin.SystemInfo
             try
             {
                 _logger.Debug("SystemInfo::Shutdown requested");
+                // A module that is shut down no longer starts a pass on a login.
+                Singleton<MainStorage>.Instance.LoginComplete -= new LoginComplete(EmilyLoginComplete);
                 if(_mainThread != null)
                 {
                     keepRunning = false;

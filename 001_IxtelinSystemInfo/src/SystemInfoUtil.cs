@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Management;
 using Ixtelin.Emily.Common;
-using Ixtelin.Emily.Utility;
 
 namespace Ixtelin.SystemInfo
 {
@@ -259,10 +258,10 @@ namespace Ixtelin.SystemInfo
         {
             string strCapacity = string.Empty;
             float fInstalledMemory = 0.0f;
-            ManagementClass _mgmtClass = new ManagementClass("Win32_PhysicalMemory");
-            ManagementObjectCollection _mgmtColl = _mgmtClass.GetInstances();
             try
             {
+                ManagementClass _mgmtClass = new ManagementClass("Win32_PhysicalMemory");
+                ManagementObjectCollection _mgmtColl = _mgmtClass.GetInstances();
                 // Any failure part way through resets the total to 0 instead of returning a
                 // partial sum.
                 foreach(ManagementObject obj in _mgmtColl)

@@ -208,7 +208,7 @@ namespace Ixtelin.UpdateClient
 
             _logger = new Log4netLogger(MethodBase.GetCurrentMethod().DeclaringType); // to my log.
 
-            string executableToReLoadFilename = Process.GetCurrentProcess().MainModule.FileName;
+            string executableToReLoadFilename = Util.GetProcessExeName();
             string executablePath = Path.GetDirectoryName(executableToReLoadFilename);
             this.PathToUpdateManager = executablePath;
             this.CallerToReload = executableToReLoadFilename;
@@ -521,7 +521,7 @@ namespace Ixtelin.UpdateClient
                     {
                         try
                         {
-                            UpdaterWorkItem workItem = workList.FindItem(updateItem.moduleName);
+                            UpdaterWorkItem workItem = workList.FindItem(updateItem.moduleName) ?? workList.FindItem(@"*" + updateItem.moduleName);
                             if (null != workItem)
                             {
                                 if (workItem.UpdateAction != updateItem.action)
@@ -818,12 +818,20 @@ namespace Ixtelin.UpdateClient
                         @"es-ES.resources.dll",
                         @"fr-FR.resources.dll",
                         @"SyroTix.dll",
+                        @"UpdateManager.exe.config",
+                        @"runtUpdater.xml",
+                        @"log4net.config",
+                        @"Ixtelin.Emily.Common.dll",
+                        @"Ixtelin.Storage.dll",
+                        @"SmartAssembly.HouseOfCards.dll",
+                        @"Interop.rzdevicedllLib.dll",
+                        @"log4net.dll",
+                        @"Newtonsoft.Json.dll",
+                        @"DotNetZip.dll",
                     };
                     _logger.Debug(@"{0} - singles = {1}.", MethodBase.GetCurrentMethod().Name, singles); // to my log.
                     string[] multiples = new string[]
                     {
-                        @"UpdateManager.exe.config",
-                        @"runtUpdater.xml",
                         @"ru-RU", 
                         @"en-US", 
                         @"it", 
@@ -1610,8 +1618,8 @@ namespace Ixtelin.UpdateClient
             List<IxtelinUpdate> returnList = new List<IxtelinUpdate>();
 
             // New HTTP call
-            IxtelinPlatform ixtelinPlatform = new IxtelinPlatform(Platforms.Windows);
-            COPRequest copRequest = Singleton<COPManager>.Instance.GetSyncRequest(ixtelinPlatform, device);
+            Platform ixtelinPlatform = new Platform(Platforms.Windows);
+            COPRequest copRequest = Singleton<COPManager>.Instance.GetSyncRequest(device, ixtelinPlatform);
             XDocument result = copRequest.Execute();
 
             if (copRequest.Success)
@@ -1687,8 +1695,8 @@ namespace Ixtelin.UpdateClient
             List<IxtelinUpdate> returnList = new List<IxtelinUpdate>();
 
             // New HTTP call
-            IxtelinPlatform ixtelinPlatform = new IxtelinPlatform(Platforms.Windows);
-            COPRequest copRequest = Singleton<COPManager>.Instance.GetProductRequest(ixtelinPlatform, productName);
+            Platform ixtelinPlatform = new Platform(Platforms.Windows);
+            COPRequest copRequest = Singleton<COPManager>.Instance.GetProductRequest(productName, ixtelinPlatform);
             XDocument result = copRequest.Execute();
 
             if (copRequest.Success)

@@ -27,7 +27,7 @@ namespace Ixtelin.UpdateManager
 				_logger.Debug("{0} : is starting", MethodInfo.GetCurrentMethod().Name);
 
 				// Locate and construct path names of all pertinent files, folders and resources
-				string modulename = Process.GetCurrentProcess().MainModule.FileName;
+				string modulename = Util.GetProcessExeName();
 				// Comprehend hardcoded path to uninstaller folder given path to this module; also account for default case
 				if ("" == uninstallPath)
 				{

@@ -11,10 +11,11 @@ using Ixtelin.Storage;
 namespace Ixtelin.WoWAddOnSyncing {
 	public class WoWUtilities {
 		protected static readonly ILogger _logger					= new Log4netLogger(MethodBase.GetCurrentMethod().DeclaringType);
-		private static String kWoWAddOnSubPath						= "Interface\\AddOns\\";
+		// Built with the platform's separator, so paths below them (and their watchers) work off Windows too.
+		private static String kWoWAddOnSubPath						= Path.Combine("Interface", "AddOns");
 		private static String kWoWNagaAddOnPrefix					= "IxtelinNaga";
 
-		private static String kWoWAccountSubPath					= "WTF\\Account\\";
+		private static String kWoWAccountSubPath					= Path.Combine("WTF", "Account");
 
 		/// <summary>
 		/// "Installed" means only that the configured install location is non-empty. The folder

@@ -11,6 +11,8 @@ using Xunit;
 
 namespace Ixtelin.Tests
 {
+    using SystemInfo = Ixtelin.Emily.Common.SystemInfo;
+
     public class CommonTests
     {
         // C1: the program's own log4net.config, found beside the program, writes the log file.
@@ -32,16 +34,18 @@ namespace Ixtelin.Tests
         [Fact]
         public void WorkerThreadRunsReportsAndCompletes()
         {
-            ManualResetEvent done = new ManualResetEvent(false);
+            ManualResetEvent done = new ManualResetEvent(false), reported = new ManualResetEvent(false);
             int progress = 0;
             object result = null;
             WorkerThread worker = null;
             worker = new WorkerThread(21,
                 (s, e) => { worker.ReportProgress(50); e.Result = (int)e.Argument * 2; },
-                (s, e) => Interlocked.Exchange(ref progress, e.ProgressPercentage),
+                (s, e) => { Interlocked.Exchange(ref progress, e.ProgressPercentage); reported.Set(); },
                 (s, e) => { result = e.Result; done.Set(); });
             worker.RunASync();
-            Assert.True(done.WaitOne(5000));
+            // Without a synchronization context, progress is posted to the thread pool and may
+            // arrive after completion.
+            Assert.True(done.WaitOne(5000) && reported.WaitOne(5000));
             Assert.Equal(42, result);
             Assert.Equal(50, progress);
 

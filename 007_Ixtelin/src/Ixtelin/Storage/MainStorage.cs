@@ -249,7 +249,7 @@ namespace Ixtelin.Storage
                 {
                     File.Delete(filePath);
                 }
-                File.WriteAllText(filePath, url);
+                using (System.Net.WebClient client = new System.Net.WebClient()) client.DownloadFile(url, filePath);
                 logger.Info("TOS File Path : {0}", new object[] { filePath });
                 return filePath;
             }

@@ -128,15 +128,20 @@ namespace Ixtelin.Storage
         }
 
         /// <summary>
-        /// Ends a run: the list is the installed state, and becomes the previous list too.
+        /// Ends a run: the list becomes the previous list (the installed versions) too, except that
+        /// a module that failed keeps its earlier entry there (or none), so it is offered again.
         /// </summary>
         public void InstallationCompleted()
         {
-            UpdateResult = WorkList.Any(item => item.UpdateResult == UpdaterWorkResult.Failed || item.UpdateResult == UpdaterWorkResult.InstallationFailed || item.UpdateResult == UpdaterWorkResult.DownloadFailed)
-                ? UpdaterOverallResult.Failed : UpdaterOverallResult.Succeeded;
+            Func<UpdaterWorkItem, bool> failed = item => item.UpdateResult == UpdaterWorkResult.Failed || item.UpdateResult == UpdaterWorkResult.InstallationFailed || item.UpdateResult == UpdaterWorkResult.DownloadFailed;
+            UpdateResult = WorkList.Any(failed) ? UpdaterOverallResult.Failed : UpdaterOverallResult.Succeeded;
             UpdatesRequired = 0;
             Current = this;
+            UpdaterWorkList previous = Previous;
+            List<UpdaterWorkItem> all = WorkList;
+            WorkList = all.Select(item => !failed(item) ? item : previous == null ? null : previous.FindItem(item.UpdateItem)).Where(item => item != null).ToList();
             Previous = this;
+            WorkList = all;
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace Ixtelin.Storage.Properties
             EmilyServerEx = Read("EmilyServerEx", EmilyServer);
             Manifest2Server = Read("Manifest2Server", EmilyServer);
             EmilyTimeout = int.Parse(Read("EmilyTimeout", "30000"));
-            IxtelinTosUrl = Read("IxtelinTosUrl", "http://127.0.0.1:8790/tos/v1.0");
+            IxtelinTosUrl = Read("IxtelinTosUrl", "http://127.0.0.1:8790/consent/tos");
             IxtelinNewsLetterConsentUrl = Read("IxtelinNewsLetterConsentUrl", "http://127.0.0.1:8790/newsletter/consent");
             OAuthServer = Read("OAuthServer", "http://127.0.0.1:8790/oauth/");
             OAuthClientId = Read("OAuthClientId", "ixtelin-client");
