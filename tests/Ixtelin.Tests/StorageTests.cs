@@ -112,27 +112,42 @@ namespace Ixtelin.Tests
         [Fact]
         public void WorkListPersistsAndCompletes()
         {
-            UpdaterWorkList list = new UpdaterWorkList();
-            list.Add("RzA", "1.0");
-            list.Add("RzB", "2.0");
-            list.FindItem("RzA").UpdateAction = UpdaterWorkAction.Download;
-            list.UpdatesRequired = 1;
-            UpdaterWorkList.Current = list;
-            UpdaterWorkList.UpdateServerInfo(new DateTime(2026, 1, 2), "127.0.0.1");
+            // The machine's work lists are put back afterwards.
+            string folder = new StorageSpecification { UserPreference = Storage_UserPreference.AllUsers, Project = Storage.Project, ProjectFolder = "Updater" }.FolderName;
+            string[] files = { Path.Combine(folder, "CurrentWorkList.xml"), Path.Combine(folder, "PreviousWorkList.xml") };
+            byte[][] kept = files.Select(f => File.Exists(f) ? File.ReadAllBytes(f) : null).ToArray();
+            try
+            {
+                UpdaterWorkList list = new UpdaterWorkList();
+                list.Add("RzA", "1.0");
+                list.Add("RzB", "2.0");
+                list.FindItem("RzA").UpdateAction = UpdaterWorkAction.Download;
+                list.UpdatesRequired = 1;
+                UpdaterWorkList.Current = list;
+                UpdaterWorkList.UpdateServerInfo(new DateTime(2026, 1, 2), "127.0.0.1");
 
-            UpdaterWorkList current = UpdaterWorkList.Current;
-            Assert.Equal("127.0.0.1", current.LastServerCheckIPAddress);
-            Assert.Equal(new DateTime(2026, 1, 2), current.LastServerCheckTime);
-            UpdaterWorkItem item = current.FindItem(new IxtelinUpdate { Name = "rza" });
-            Assert.Equal(UpdaterWorkAction.Download, item.UpdateAction);
+                UpdaterWorkList current = UpdaterWorkList.Current;
+                Assert.Equal("127.0.0.1", current.LastServerCheckIPAddress);
+                Assert.Equal(new DateTime(2026, 1, 2), current.LastServerCheckTime);
+                UpdaterWorkItem item = current.FindItem(new IxtelinUpdate { Name = "rza" });
+                Assert.Equal(UpdaterWorkAction.Download, item.UpdateAction);
 
-            current.ItemCompleted(item);
-            Assert.Equal(UpdaterWorkResult.Complete, UpdaterWorkList.Current.FindItem("RzA").UpdateResult);
-            Assert.Equal(1, UpdaterWorkList.Current.UpdatesCompleted);
+                current.ItemCompleted(item);
+                Assert.Equal(UpdaterWorkResult.Complete, UpdaterWorkList.Current.FindItem("RzA").UpdateResult);
+                Assert.Equal(1, UpdaterWorkList.Current.UpdatesCompleted);
 
-            current.InstallationCompleted();
-            Assert.Equal(UpdaterOverallResult.Succeeded, UpdaterWorkList.Previous.UpdateResult);
-            Assert.Equal(0, UpdaterWorkList.Current.UpdatesRequired);
+                current.InstallationCompleted();
+                Assert.Equal(UpdaterOverallResult.Succeeded, UpdaterWorkList.Previous.UpdateResult);
+                Assert.Equal(0, UpdaterWorkList.Current.UpdatesRequired);
+            }
+            finally
+            {
+                for (int i = 0; i < files.Length; i++)
+                {
+                    if (kept[i] == null) File.Delete(files[i]);
+                    else File.WriteAllBytes(files[i], kept[i]);
+                }
+            }
         }
 
         // S7: manifests and the files they name.
