@@ -39,7 +39,7 @@ namespace Ixtelin.UpdateManager
                 return false;
             }
             UpdaterWorkList previous = UpdaterWorkList.Previous;
-            foreach (UpdaterWorkItem item in workList.WorkList.Where(i => i.UpdateAction == UpdaterWorkAction.Download || i.UpdateAction == UpdaterWorkAction.UpdateCached))
+            foreach (UpdaterWorkItem item in workList.WorkList.Where(i => i.IsQueued))
             {
                 if (item.UpdateAction == UpdaterWorkAction.UpdateCached || Download(item.UpdateItem))
                 {

@@ -32,9 +32,7 @@ namespace Ixtelin.Tests
         // A stand-in installer: records its name and arguments in installed.txt, ends with exitCode.
         private static void Installer(string dir, string file, int exitCode)
         {
-            string path = Path.Combine(dir, file);
-            File.WriteAllText(path, "#!/bin/sh\necho \"$(basename $0) $*\" >> installed.txt\nexit " + exitCode + "\n");
-            Process.Start(new ProcessStartInfo("chmod", "+x \"" + path + "\"") { UseShellExecute = false }).WaitForExit();
+            TestUtil.Script(dir, file, "installed.txt", exitCode);
         }
 
         private static string Installed(string dir)

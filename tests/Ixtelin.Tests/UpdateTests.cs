@@ -30,16 +30,6 @@ namespace Ixtelin.Tests
                 Directory.Delete(updater, true);
         }
 
-        // A stand-in program: appends its name and arguments to log, ends with exitCode.
-        private static string Script(string dir, string file, string log, int exitCode)
-        {
-            string path = Path.Combine(dir, file);
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(path, "#!/bin/sh\necho \"$(basename $0) $*\" >> \"" + log + "\"\nexit " + exitCode + "\n");
-            Process.Start(new ProcessStartInfo("chmod", "+x \"" + path + "\"") { UseShellExecute = false }).WaitForExit();
-            return path;
-        }
-
         private static IxtelinUpdate Update(string name, string version, uint pid = 0)
         {
             return new IxtelinUpdate { Name = name, DisplayName = name, Version = version, FileName = name + ".sh", USBProductID = pid };
@@ -184,14 +174,14 @@ namespace Ixtelin.Tests
             UpdaterWorkList previous = new UpdaterWorkList();
             previous.Add("RzBad", "1.0");
             UpdaterWorkList.Previous = previous;
-            UpdaterWorkList list = new UpdaterWorkList { CallerToReload = Script(dir, "caller.sh", log, 0) };
+            UpdaterWorkList list = new UpdaterWorkList { CallerToReload = TestUtil.Script(dir, "caller.sh", log, 0) };
             list.CallerToReloadArguments.Add("--updated x");
             foreach (var m in new[] { Tuple.Create("RzBad", 3, ""), Tuple.Create("RzReboot", 45, "45"), Tuple.Create("RzLost", 0, "") })
             {
                 IxtelinUpdate update = Update(m.Item1, "2.0");
                 update.InstallerRebootExitCode = m.Item3;
                 update.DownloadURL = "http://127.0.0.1:1/" + m.Item1;
-                Script(Path.GetDirectoryName(UpdaterWorkList.DownloadPath(update)), update.FileName, log, m.Item2);
+                TestUtil.Script(Path.GetDirectoryName(UpdaterWorkList.DownloadPath(update)), update.FileName, log, m.Item2);
                 list.WorkList.Add(new UpdaterWorkItem { UpdateItem = update, UpdateAction = m.Item1 == "RzLost" ? UpdaterWorkAction.Download : UpdaterWorkAction.UpdateCached });
             }
             UpdaterWorkList.Current = list;
@@ -225,7 +215,7 @@ namespace Ixtelin.Tests
             {
                 pipe.WaitForConnection();
                 BinaryFormatter formatter = new BinaryFormatter();
-                formatter.Serialize(pipe, new RzProcess { FileName = Script(dir, "setup.sh", log, 9), Arguments = "/quiet", WorkingDirectory = dir, RunElevated = true });
+                formatter.Serialize(pipe, new RzProcess { FileName = TestUtil.Script(dir, "setup.sh", log, 9), Arguments = "/quiet", WorkingDirectory = dir, RunElevated = true });
 
                 Assert.Equal(9, ((RzProcess)formatter.Deserialize(pipe)).ExitCode);
                 Assert.Equal("setup.sh /quiet\n", File.ReadAllText(log));
@@ -241,11 +231,11 @@ namespace Ixtelin.Tests
         public void UninstallModeRunsEachFoldersUninstaller()
         {
             string dir = TestUtil.NewFolder("m3"), log = Path.Combine(dir, "run.txt");
-            Script(Path.Combine(dir, "a"), "remove.sh", log, 0);
-            Script(Path.Combine(dir, "a"), "other.exe", log, 0);
+            TestUtil.Script(Path.Combine(dir, "a"), "remove.sh", log, 0);
+            TestUtil.Script(Path.Combine(dir, "a"), "other.exe", log, 0);
             File.WriteAllText(Path.Combine(dir, "a", "RzUninstaller.xml"), "<RzUninstaller><Uninstaller><Executable>remove.sh</Executable><Arguments>/x /quiet</Arguments></Uninstaller></RzUninstaller>");
-            Script(Path.Combine(dir, "b"), "uninstall.exe", log, 45063);
-            Script(dir, "loose.exe", log, 0);
+            TestUtil.Script(Path.Combine(dir, "b"), "uninstall.exe", log, 45063);
+            TestUtil.Script(dir, "loose.exe", log, 0);
 
             string output;
             Assert.Equal(0, TestUtil.RunMono(Manager, "/ZZZz " + dir, out output));

@@ -3,7 +3,6 @@ namespace DeviceInterop {
     using System;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
-    using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
     using System.Threading;
     
@@ -46,11 +45,6 @@ namespace DeviceInterop {
         private const int ReplyDelay = 20;
         
         /// <summary>
-        /// DeviceRecord keeps its fields to itself, so the device path of each record is kept here.
-        /// </summary>
-        private static readonly ConditionalWeakTable<DeviceProtocol.DeviceRecord, string> RecordPaths = new ConditionalWeakTable<DeviceProtocol.DeviceRecord, string>();
-        
-        /// <summary>
         /// One record for each HID device interface present.
         /// </summary>
         internal static ReadOnlyCollection<DeviceProtocol.DeviceRecord> EnumerateDevices()
@@ -59,7 +53,7 @@ namespace DeviceInterop {
             foreach (string path in GetHidDevicePaths())
             {
                 DeviceProtocol.DeviceRecord record = new DeviceProtocol.DeviceRecord();
-                RecordPaths.Add(record, path);
+                record.SetDevicePath(path);
                 records.Add(record);
             }
             return records.AsReadOnly();
@@ -68,11 +62,7 @@ namespace DeviceInterop {
         internal static DeviceProtocol.USBHub CreateHub(DeviceProtocol.DeviceRecord record)
         {
             DeviceProtocol.USBHub hub = new DeviceProtocol.USBHub();
-            string path;
-            if (RecordPaths.TryGetValue(record, out path))
-            {
-                hub.SetHubPath(path);
-            }
+            hub.SetHubPath(record.GetDevicePath());
             return hub;
         }
         

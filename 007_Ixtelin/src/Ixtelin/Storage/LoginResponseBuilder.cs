@@ -77,7 +77,7 @@ namespace Ixtelin.Storage
                 ServerID = (string)user.Element("id"),
                 ServerToken = (string)user.Element("token"),
                 NickName = (string)user.Element("nickname") ?? userName,
-                LoginType = userName.Contains("@") ? LoginTypes.Email : LoginTypes.Phone
+                LoginType = LoginTypeOf(userName)
             };
             string endpointName = (string)user.Element("endpoint_name");
             if (setupAccount && !string.IsNullOrEmpty(endpointName))
@@ -85,6 +85,14 @@ namespace Ixtelin.Storage
                 accountManager.SetupAccount(userName, Singleton<MainStorage>.Instance.ProjectName, endpointName, (string)user.Element("endpoint_hash"));
             }
             return ixtelinUser;
+        }
+
+        /// <summary>
+        /// A login name is an email address or a phone number.
+        /// </summary>
+        internal static LoginTypes LoginTypeOf(string userName)
+        {
+            return userName.Contains("@") ? LoginTypes.Email : LoginTypes.Phone;
         }
 
         /// <summary>

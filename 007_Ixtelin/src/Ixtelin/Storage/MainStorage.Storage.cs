@@ -175,7 +175,7 @@ namespace Ixtelin.Storage
                 LoginRequestExWithTOS request = new LoginRequestExWithTOS(userName, password,
                     consent == null ? string.Empty : consent.ConsentToken,
                     consent == null || consent.ReadTokens.Count == 0 ? new List<string> { string.Empty } : consent.ReadTokens);
-                request.Type = userName.Contains("@") ? LoginTypes.Email : LoginTypes.Phone;
+                request.Type = LoginResponseBuilder.LoginTypeOf(userName);
                 response = GetLoginResponse(request);
             }
             if (response.Status == LoginStatus.Success)

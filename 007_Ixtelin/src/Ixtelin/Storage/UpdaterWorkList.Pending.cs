@@ -60,9 +60,9 @@ namespace Ixtelin.Storage
                     item.UpdateAction = File.Exists(file) && (update.FileSize == 0 || (ulong)new FileInfo(file).Length == update.FileSize) ? UpdaterWorkAction.UpdateCached : UpdaterWorkAction.Download;
                     item.UpdateResult = UpdaterWorkResult.Unknown;
                 }
-                pending |= item != null && (item.UpdateAction == UpdaterWorkAction.Download || item.UpdateAction == UpdaterWorkAction.UpdateCached);
+                pending |= item != null && item.IsQueued;
             }
-            current.UpdatesRequired = current.WorkList.Count(i => i.UpdateAction == UpdaterWorkAction.Download || i.UpdateAction == UpdaterWorkAction.UpdateCached);
+            current.UpdatesRequired = current.WorkList.Count(i => i.IsQueued);
             Current = current;
             return pending;
         }

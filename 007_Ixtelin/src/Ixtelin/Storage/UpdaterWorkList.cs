@@ -20,6 +20,14 @@ namespace Ixtelin.Storage
 
         [DataMember(Name = "UpdateResult", Order = 3)]
         public UpdaterWorkResult UpdateResult { get; set; }
+
+        /// <summary>
+        /// Queued by the update client for the update manager: to download, or already downloaded.
+        /// </summary>
+        public bool IsQueued
+        {
+            get { return UpdateAction == UpdaterWorkAction.Download || UpdateAction == UpdaterWorkAction.UpdateCached; }
+        }
     }
 
     /// <summary>

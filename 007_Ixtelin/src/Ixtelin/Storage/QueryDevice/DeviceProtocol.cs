@@ -209,6 +209,16 @@ namespace Ixtelin.Storage.QueryDevice
                 this._PID = string.Empty;
                 this._VID = string.Empty;
             }
+
+            internal string GetDevicePath()
+            {
+                return this._DevicePath;
+            }
+
+            internal void SetDevicePath(string value)
+            {
+                this._DevicePath = value;
+            }
         }
 
         public class USBHub
