@@ -109,15 +109,12 @@ namespace Ixtelin.Emily.Common
             switch (dlogType)
             {
                 case RzDialogType.RzOKDialog:
-                    // buttonYes is null for every ShowOK call, so the OK button gets a null
-                    // caption here, not the "OK" default, which applies only when the argument is
-                    // left out.
-                    mbox.AddOKButton(buttonYes);
+                    // A caller that gives no caption gets the "OK" default.
+                    mbox.AddOKButton(buttonYes ?? "OK");
                     break;
                 case RzDialogType.RzYESNODialog:
-                    // A null argument overrides the "Yes"/"No" defaults, so ShowYESNO passes null
-                    // captions through as well.
-                    mbox.AddYesNoButtons(buttonYes, buttonNo);
+                    // A caller that gives no captions gets the "Yes"/"No" defaults.
+                    mbox.AddYesNoButtons(buttonYes ?? "Yes", buttonNo ?? "No");
                     break;
                 default:
                     break;
@@ -159,11 +156,8 @@ namespace Ixtelin.Emily.Common
             this.Validating += RzMessageBox_Validating;
             this.Validated += RzMessageBox_Validated;
 
-          // The window icon is taken from the file of this assembly, read from its CodeBase URI
-          // path.
-          AssemblyName name = System.Reflection.Assembly.GetExecutingAssembly().GetName();
-          Uri uri = new Uri(name.CodeBase);
-          string strFilePath = uri.AbsolutePath;
+          // The window icon is taken from the file of this assembly, read from its file path.
+          string strFilePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
           this.Icon = Icon.ExtractAssociatedIcon(strFilePath);
 
 

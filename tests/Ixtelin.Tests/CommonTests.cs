@@ -143,18 +143,21 @@ namespace Ixtelin.Tests
         [Fact]
         public void MessageBoxesAnswerTheirKeys()
         {
-            PressWhenOpen(Keys.Enter);
+            string[] captions = null;
+            Action<RzMessageBox> readCaptions = box => captions = box.Controls.OfType<Button>().Select(b => b.Text).ToArray();
+            PressWhenOpen(Keys.Enter, readCaptions);
             RzMessageBox.ShowOK("Saved.");
+            Assert.Equal(new[] { "OK" }, captions);
 
-            PressWhenOpen(Keys.Enter);
+            PressWhenOpen(Keys.Enter, readCaptions);
             Assert.True(RzMessageBox.ShowYESNO("Log out?"));
+            Assert.Equal(new[] { "No", "Yes" }, captions);
             PressWhenOpen(Keys.N);
             Assert.False(RzMessageBox.ShowYESNO("Log out?"));
             PressWhenOpen(Keys.Escape);
             Assert.False(RzMessageBox.ShowYESNO("Log out?"));
 
-            string[] captions = null;
-            PressWhenOpen(Keys.Y, box => captions = box.Controls.OfType<Button>().Select(b => b.Text).ToArray());
+            PressWhenOpen(Keys.Y, readCaptions);
             Assert.True(RzMessageBox.ShowButtons("Install now?", "Install", "Later"));
             Assert.Equal(new[] { "Later", "Install" }, captions);
         }

@@ -237,9 +237,9 @@ namespace Ixtelin.Tests
             Directory.CreateDirectory(Path.Combine(wow, "Interface", "AddOns"));
             File.WriteAllText(lua, "NagaSettings = { keys = 12 }");
 
+            PrepareWoW(wow, "IxtelinNaga/Naga.toc");
             LogIn();
             Start("004_IxtelinWoWAddOnSyncing");
-            PrepareWoW(wow, "IxtelinNaga/Naga.toc");
             Assert.True(Settled(() => Stored(key) == "NagaSettings = { keys = 12 }"));
             Assert.True(File.Exists(Path.Combine(wow, "Interface", "AddOns", "IxtelinNaga", "Naga.toc")));
 

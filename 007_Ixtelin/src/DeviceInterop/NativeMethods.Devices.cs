@@ -21,7 +21,7 @@ namespace DeviceInterop {
         /// Fills a 12-byte HID_COLLECTION_INFORMATION: VendorID at offset 6, ProductID at 8 and
         /// VersionNumber, the device descriptor's bcdDevice, at 10.
         /// </summary>
-        private const int IOCTL_HID_GET_COLLECTION_INFORMATION = 0xB01AB;
+        private const int IOCTL_HID_GET_COLLECTION_INFORMATION = 0xB01A8;
         private const int HidCollectionInformationSize = 12;
         
         private const uint ERROR_SUCCESS = 0;
