@@ -42,9 +42,9 @@ namespace Ixtelin.UpdateManager
                     {
                         try
                         {
-                            // Deserialize the object passed to us and launch the process with elevated
-                            // privilege.
-                            BinaryFormatter serializer = new BinaryFormatter();
+                            // Deserialize the RzProcess passed to us (no other type is made) and launch
+                            // the process with elevated privilege.
+                            BinaryFormatter serializer = new BinaryFormatter { Binder = new RzProcessBinder() };
                             RzProcess process = (RzProcess)serializer.Deserialize(pipeStreamClient);
 
                             if (process.RunElevated)
@@ -57,6 +57,7 @@ namespace Ixtelin.UpdateManager
                                 // and then use GetExitCodeProcess to determine whether it is still running.  Let the client side
                                 // Monitor thread handle this task (just like it does with processes that it launches itself).
                                 process.ExitCode = p.ExitCode;
+                                p.Dispose();
                                 _logger.Debug("{0}: Returned from process: [{1}]", MethodBase.GetCurrentMethod().Name, process);
                                 serializer.Serialize(pipeStreamClient, process);
                                 pipeStreamClient.WaitForPipeDrain();

@@ -183,7 +183,7 @@ namespace Ixtelin.UpdateManager
 					_logger.Debug("========== {0}: Working on [{1}]", MethodInfo.GetCurrentMethod().Name, Path.GetFileName(folder));
 					try
 					{
-						string uninstallerFolder = Path.Combine(pathname, folder);
+						string uninstallerFolder = folder;
 						string[] files = Directory.GetFiles(uninstallerFolder);
 						_logger.Debug("{0}: Found {1} file(s) in [{2}]", MethodInfo.GetCurrentMethod().Name, files.Length, uninstallerFolder);
 
@@ -200,10 +200,10 @@ namespace Ixtelin.UpdateManager
 							foreach (string filepath in files)
 							{
 								_logger.Debug("{0}: Checking \"launchability\" of [{1}]", MethodInfo.GetCurrentMethod().Name, Path.GetFileName(filepath));
-								// The comparison is case-sensitive, so a file named "SETUP.EXE"
-								// would not match. The first match in the order Directory.GetFiles
-								// returns is used.
-								if (Path.GetExtension(filepath) == ".exe")
+								// The comparison ignores case, so a file named "SETUP.EXE" matches
+								// too. The first match in the order Directory.GetFiles returns is
+								// used.
+								if (string.Equals(Path.GetExtension(filepath), ".exe", StringComparison.OrdinalIgnoreCase))
 								{
 									_logger.Debug("{0}: [{1}] is launchable; double-check that it exists", MethodInfo.GetCurrentMethod().Name, Path.GetFileName(filepath));
 									if (File.Exists(filepath))

@@ -32,7 +32,7 @@ namespace Ixtelin.AIOInstallManager {
                     // Loop forever until server goes away.
                     while(!threadDone) {
                         try {
-                            BinaryFormatter formatter = new BinaryFormatter();
+                            BinaryFormatter formatter = new BinaryFormatter { Binder = new RzProcessBinder() };
                             RzProcess procData = (RzProcess)formatter.Deserialize(pipeStream);
                             if(!procData.RunElevated) {
                                 _logger.Debug("{0}: RunElevated should be true; something went awry: [{1}]",
@@ -51,6 +51,7 @@ namespace Ixtelin.AIOInstallManager {
                             proc.WaitForExit();
                             procData.Id = 0;
                             procData.ExitCode = proc.ExitCode;
+                            proc.Dispose();
                             _logger.Debug("{0}: Returned from process in ProcessMessages for {1}, exit code: {2}",
                                 MethodBase.GetCurrentMethod().Name, procData.FileName, procData.ExitCode);
                             formatter.Serialize(pipeStream, procData);

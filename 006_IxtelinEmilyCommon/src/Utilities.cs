@@ -79,7 +79,7 @@ namespace Ixtelin.Emily.Common
                 }
                 pipeStreamServer.EndWaitForConnection(connecting);
 
-                BinaryFormatter formatter = new BinaryFormatter();
+                BinaryFormatter formatter = new BinaryFormatter { Binder = new RzProcessBinder() };
                 formatter.Serialize(pipeStreamServer, rzProcess);
                 rzProcess = (RzProcess)formatter.Deserialize(pipeStreamServer);
                 _logger.Debug("{0}: helper answered [{1}]", MethodBase.GetCurrentMethod().Name, rzProcess);

@@ -129,7 +129,8 @@ namespace Ixtelin.Tests
         }
 
         // A3: started the way Utilities.LaunchApp starts it, the helper skips a request that is not
-        // elevated, runs the elevated one and answers with its exit code, and ends with the pipe.
+        // elevated, runs the elevated one and answers with its exit code, and ends with the pipe, or
+        // at a message that is no RzProcess.
         [Fact]
         public void HelperModeRunsThePipedProcessAndAnswersItsExitCode()
         {
@@ -148,6 +149,7 @@ namespace Ixtelin.Tests
                 pipe.Dispose();
                 Assert.True(helper.WaitForExit(10000));
             }
+            Assert.True(TestUtil.HelperEndsAtAMessageThatIsNoRzProcess(Path.Combine(TestUtil.BinDir, Program)));
         }
 
         // Elevated, LaunchApp starts the current program as its helper. Here that is the test host,

@@ -245,12 +245,24 @@ namespace Ixtelin.Tests
             DateTime written = new DateTime(2026, 3, 1, 12, 0, 0, DateTimeKind.Utc);
             File.SetLastWriteTimeUtc(file, written);
 
-            server.LocalTime = written.AddSeconds(10);
-            Assert.False(new SettingUpdater(server).ServerIsNewer());
-            server.LocalTime = written.AddSeconds(11);
-            SettingUpdater updater = new SettingUpdater(server);
-            Assert.Equal(file, updater.LocalFilename);
-            Assert.True(updater.ServerIsNewer());
+            // The server's time is local, here in a zone that is not UTC.
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                server.LocalTime = written.ToLocalTime().AddSeconds(10);
+                Assert.False(new SettingUpdater(server).ServerIsNewer());
+                server.LocalTime = written.ToLocalTime().AddSeconds(11);
+                SettingUpdater updater = new SettingUpdater(server);
+                Assert.Equal(file, updater.LocalFilename);
+                Assert.True(updater.ServerIsNewer());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
     }
 }

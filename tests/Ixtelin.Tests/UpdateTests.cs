@@ -205,7 +205,7 @@ namespace Ixtelin.Tests
         }
 
         // M2: started the way Utilities.LaunchApp starts it, the helper runs the piped process and
-        // answers with its exit code, and ends with the pipe.
+        // answers with its exit code, and ends with the pipe, or at a message that is no RzProcess.
         [Fact]
         public void HelperModeRunsThePipedProcessAndAnswersItsExitCode()
         {
@@ -222,6 +222,7 @@ namespace Ixtelin.Tests
                 pipe.Dispose();
                 Assert.True(helper.WaitForExit(10000));
             }
+            Assert.True(TestUtil.HelperEndsAtAMessageThatIsNoRzProcess(Manager));
         }
 
         // M3: /ZZZz runs each subfolder's uninstaller, the one its RzUninstaller.xml names (with its
@@ -240,6 +241,19 @@ namespace Ixtelin.Tests
             string output;
             Assert.Equal(0, TestUtil.RunMono(Manager, "/ZZZz " + dir, out output));
             Assert.Equal(new[] { "remove.sh /x /quiet", "uninstall.exe " }, File.ReadAllLines(log).OrderBy(l => l));
+
+            // A folder relative to the working directory, the program's folder here, is found too.
+            string relative = Path.GetFileName(dir);
+            TestUtil.Script(Path.Combine(TestUtil.BinDir, relative, "c"), "uninstall.exe", log, 0);
+            try
+            {
+                Assert.Equal(0, TestUtil.RunMono(Manager, "/ZZZz " + relative, out output));
+                Assert.Equal(new[] { "remove.sh /x /quiet", "uninstall.exe ", "uninstall.exe " }, File.ReadAllLines(log).OrderBy(l => l));
+            }
+            finally
+            {
+                Directory.Delete(Path.Combine(TestUtil.BinDir, relative), true);
+            }
         }
 
         // M4: the saved choice is read back from the registry; the default is the UI language,

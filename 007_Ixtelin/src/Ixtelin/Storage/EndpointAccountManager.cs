@@ -112,8 +112,10 @@ namespace Ixtelin.Storage
             if (_currentAccount == null)
                 return;
 
-            // Only the file is removed here, and _currentAccount keeps its reference.
+            // The file is removed and the current account is forgotten, so SetupAccountEx makes a
+            // new one.
             SafeFile.SafeDelete(_currentAccount.AccountFile);
+            _currentAccount = null;
         }
         /// <summary>
         /// Find an existing account, or creating a new endpoint account

@@ -215,7 +215,7 @@ namespace Ixtelin.Storage
                     UseShellExecute = true, // <--Use shellexecute so Powershell can display a user response prompt
                     WindowStyle = ProcessWindowStyle.Hidden, // <--Even with UAC disabled, hide the UAC window.
                     FileName = "powershell.exe",
-                    Arguments = string.Format("-Command \"& {{ Remove-Item -Recurse -Force '{0}' }}\"", (projectFolder ?? string.Empty).Replace("'", "''")),
+                    Arguments = string.Format("-Command \"& {{ icacls '{0}' /grant '{1}:(OI)(CI)F' /T /C /Q }}\"", (projectFolder ?? string.Empty).Replace("'", "''"), WindowsIdentity.GetCurrent().Name.Replace("'", "''")),
                     Verb = "runas"
                 };
 

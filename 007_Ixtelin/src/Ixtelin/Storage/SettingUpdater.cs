@@ -30,7 +30,7 @@ namespace Ixtelin.Storage
             }
 
             DateTime serverTime = ServerSetting.LocalTime;
-            DateTime localTime = LocalFileInfo.LastWriteTimeUtc;
+            DateTime localTime = LocalFileInfo.LastWriteTime;
 
             // Positive when the server time is later than the local write time, e.g. server
             // 12:00:30 against local 12:00:15 gives 15. The cast truncates, so 10.9 seconds
