@@ -126,24 +126,25 @@ namespace Ixtelin.SystemInfo
             }
 
             // Each section is compared from this instance, so "this" should be the freshly queried
-            // snapshot whose sections are all set, and "other" the stored one.
-            if (this.General.IsChanged(other.General))
+            // snapshot whose sections are all set, and "other" the stored one. A section that the
+            // stored one lacks (an older or partial file) counts as a change.
+            if (null == other.General || this.General.IsChanged(other.General))
             {
                 return true;
             }
-            if (this.OSInfo.IsChanged(other.OSInfo))
+            if (null == other.OSInfo || this.OSInfo.IsChanged(other.OSInfo))
             {
                 return true;
             }
-            if (this.ProcessorInfo.IsChanged(other.ProcessorInfo))
+            if (null == other.ProcessorInfo || this.ProcessorInfo.IsChanged(other.ProcessorInfo))
             {
                 return true;
             }
-            if (this.GraphicsProcessorInfo.IsChanged(other.GraphicsProcessorInfo))
+            if (null == other.GraphicsProcessorInfo || this.GraphicsProcessorInfo.IsChanged(other.GraphicsProcessorInfo))
             {
                 return true;
             }
-            if (this.MemoryInfo.IsChanged(other.MemoryInfo))
+            if (null == other.MemoryInfo || this.MemoryInfo.IsChanged(other.MemoryInfo))
             {
                 return true;
             }

@@ -66,12 +66,14 @@ namespace Ixtelin.SystemInfo
                 _logger.Debug("SystemInfo::Shutdown requested");
                 // A module that is shut down no longer starts a pass on a login.
                 Singleton<MainStorage>.Instance.LoginComplete -= new LoginComplete(EmilyLoginComplete);
-                if(_mainThread != null)
+                // The pass clears _mainThread when it ends, so the thread is read once.
+                Thread thread = _mainThread;
+                if(thread != null)
                 {
                     keepRunning = false;
                     // Join returns quickly during the initial wait, because that loop checks
                     // keepRunning every 100 ms.
-                    _mainThread.Join();
+                    thread.Join();
                     _mainThread = null;
                 }
                 _logger.Debug("SystemInfo::Shutdown completed");

@@ -260,11 +260,12 @@ namespace Ixtelin.SystemInfo
             float fInstalledMemory = 0.0f;
             try
             {
-                ManagementClass _mgmtClass = new ManagementClass("Win32_PhysicalMemory");
-                ManagementObjectCollection _mgmtColl = _mgmtClass.GetInstances();
+                using (ManagementClass _mgmtClass = new ManagementClass("Win32_PhysicalMemory"))
+                using (ManagementObjectCollection _mgmtColl = _mgmtClass.GetInstances())
                 // Any failure part way through resets the total to 0 instead of returning a
                 // partial sum.
                 foreach(ManagementObject obj in _mgmtColl)
+                using (obj)
                 {
                     // This throws when Capacity is null, and the catch below then turns the whole
                     // result into "0".
@@ -348,9 +349,10 @@ namespace Ixtelin.SystemInfo
             string info = string.Empty;
             try
             {
-                ManagementClass _mgmtClass = new ManagementClass(strMgmtClass);
-                ManagementObjectCollection _mgmtColl = _mgmtClass.GetInstances();
+                using (ManagementClass _mgmtClass = new ManagementClass(strMgmtClass))
+                using (ManagementObjectCollection _mgmtColl = _mgmtClass.GetInstances())
                 foreach (ManagementObject obj in _mgmtColl)
+                using (obj)
                 {
                     // Only the first instance with a non-null, non-empty value is used, and later
                     // instances are still enumerated but ignored. On machines with several

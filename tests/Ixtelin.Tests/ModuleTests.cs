@@ -180,8 +180,8 @@ namespace Ixtelin.Tests
             Assert.Equal(0, Logged("SystemInfo::" + Snapshot.Query().SystemId + " - "));
         }
 
-        // The stored snapshot is replaced only when a compared value differs: free memory is not
-        // compared, the OS version is.
+        // The stored snapshot is replaced only when a compared value differs or a section is
+        // missing: free memory is not compared, the OS version is.
         [Fact]
         public void SnapshotChangesAreTheComparedValuesOnly()
         {
@@ -192,6 +192,9 @@ namespace Ixtelin.Tests
             current.OSInfo.OSVersion = "10.0.19045";
             Assert.True(current.IsChanged(stored));
             Assert.True(current.IsChanged(null));
+            // A stored snapshot that lacks a section, from an older or partial file, has changed.
+            stored.MemoryInfo = null;
+            Assert.True(Snapshot.Query().IsChanged(stored));
         }
 
         // The settings UI's part (where WoW is, the account, the save and update flags, written
