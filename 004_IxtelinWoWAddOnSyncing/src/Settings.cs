@@ -81,8 +81,8 @@ namespace Ixtelin.WoWAddOnSyncing
 		{
 			get
 			{
-				// A missing key throws KeyNotFoundException here rather than returning null.
-				if( SettingData[keyValue] != null )
+				// A missing key gives null, as a key stored without a value does.
+				if( SettingData.ContainsKey( keyValue ) && SettingData[keyValue] != null )
 				{
 					return SettingData[keyValue];
 				}
@@ -99,8 +99,8 @@ namespace Ixtelin.WoWAddOnSyncing
 
 				if( value == null )
 				{
-					// Removing a key that is not present throws rather than being ignored.
-					if( SettingData[keyValue] != null )
+					// Removing a key that is not present is ignored.
+					if( SettingData.ContainsKey( keyValue ) && SettingData[keyValue] != null )
 					{
 						SettingData.Remove( keyValue );
 						Save();

@@ -210,12 +210,16 @@ namespace Ixtelin.WoWAddOnSyncing
 
 		/// <summary>
 		/// Rebuilding the watchers already reads cloud settings when any exist, so this can read
-		/// them twice.
+		/// them twice. The settings lock is held, so a watcher event cannot pause or resume the
+		/// watchers while the list is rebuilt.
 		/// </summary>
 		public void checkForUpdatedSettings()
 		{
-			SetupAccountWatching();
-			readNagaAddOnSettings();
+			lock( settingsLock )
+			{
+				SetupAccountWatching();
+				readNagaAddOnSettings();
+			}
 		}
 
 		private void readNagaAddOnSettings()
@@ -428,21 +432,22 @@ namespace Ixtelin.WoWAddOnSyncing
 					try
 					{
 						_logger.Debug( "{0}: Reading [{1}]", MethodInfo.GetCurrentMethod().Name, fileToInstall );
-						Ionic.Zip.ZipFile fi = Ionic.Zip.ZipFile.Read( fileToInstall );
-
-						// Every entry is checked before extraction, so one bad entry aborts the
-						// install with nothing extracted.
-						foreach( ZipEntry entry in fi )
+						using( Ionic.Zip.ZipFile fi = Ionic.Zip.ZipFile.Read( fileToInstall ) )
 						{
-							if( !isInsideFolder( destinationFolder, entry.FileName ) )
+							// Every entry is checked before extraction, so one bad entry aborts the
+							// install with nothing extracted.
+							foreach( ZipEntry entry in fi )
 							{
-								throw new InvalidOperationException( "Archive entry is outside the destination folder: " + entry.FileName );
+								if( !isInsideFolder( destinationFolder, entry.FileName ) )
+								{
+									throw new InvalidOperationException( "Archive entry is outside the destination folder: " + entry.FileName );
+								}
 							}
-						}
 
-						_logger.Debug( "{0}: Extracting to [{1}]", MethodInfo.GetCurrentMethod().Name, destinationFolder );
-						// Existing add-on files are overwritten without prompting.
-						fi.ExtractAll( destinationFolder, ExtractExistingFileAction.OverwriteSilently );
+							_logger.Debug( "{0}: Extracting to [{1}]", MethodInfo.GetCurrentMethod().Name, destinationFolder );
+							// Existing add-on files are overwritten without prompting.
+							fi.ExtractAll( destinationFolder, ExtractExistingFileAction.OverwriteSilently );
+						}
 						_logger.Debug( "{0}: Extraction completed successfully", MethodInfo.GetCurrentMethod().Name );
 						status = true;
 					}

@@ -69,11 +69,12 @@ namespace Ixtelin.WoWAddOnSyncing {
 			bool rc	= false;
 			string		path	= WoWUtilities.GetWoWInstallPath() + relativePath;
 
-			FileStream		sourceFile			= new FileStream(path, FileMode.Open);
+			FileStream		sourceFile			= null;
 			MemoryStream	memoryStream		= new MemoryStream();
 			GZipStream		gzipStream			= new GZipStream(memoryStream, CompressionMode.Compress, true);
 			
 			try {
+				sourceFile	= new FileStream(path, FileMode.Open);
 				sourceFile.CopyTo(gzipStream);
 				gzipStream.Close();
 				memoryStream.Position	= 0;
@@ -83,13 +84,15 @@ namespace Ixtelin.WoWAddOnSyncing {
 			catch (Exception e) {
 				_logger.Debug("{0}: {1}", MethodBase.GetCurrentMethod().Name, e);
 				// Any failure on the compressed path falls back to reading the file as plain
-				// bytes.
+				// bytes, which fails too when the file is missing or locked.
 				rc	= readPlainData();
 			}
 			finally {
 				gzipStream.Close();
 				memoryStream.Close();
-				sourceFile.Close();
+				if (sourceFile != null) {
+					sourceFile.Close();
+				}
 			}
 			
 			return rc;
@@ -170,7 +173,7 @@ namespace Ixtelin.WoWAddOnSyncing {
 
 				try {
 					gzip.CopyTo(outStream);
-					targetFile		= new FileStream(path, FileMode.Open);
+					targetFile		= new FileStream(path, FileMode.OpenOrCreate);
 					if (!outStream.Equals(targetFile)) {
 						targetFile.Close();
 						targetFile			= new FileStream(path, FileMode.Create);

@@ -29,6 +29,7 @@ namespace Ixtelin.WoWAddOnSyncing {
 		private Boolean				userIsLoggedIn			= false;
 		private FileSystemWatcher	userSettingsWatcher;				// watches for changes to Ixtelin settings folder and we need to check whether our settings are in sync with WoW AddOns
 		private WoWSyncAddOnNaga	nagaSync				= null;
+		private object				nagaSyncLock			= new object();	// a check and a sign-out use nagaSync one at a time
 
 		#region overridden methods from base
 		/// <summary>
@@ -130,6 +131,11 @@ namespace Ixtelin.WoWAddOnSyncing {
 					MainStorage.Instance.LoginComplete		-= new LoginComplete(EmilyLoginHandler);
 					MainStorage.Instance.LogoutBegin		-= new LogoutBegin(EmilyLogoutBegin);
 					MainStorage.Instance.LogoutComplete		-= new LogoutComplete(EmilyLogoutComplete);
+					// The settings folder watcher stops with the module thread.
+					if (userSettingsWatcher != null) {
+						userSettingsWatcher.EnableRaisingEvents	= false;
+						userSettingsWatcher.Dispose();
+					}
 				}
 			}
 			catch (Exception e) {
@@ -178,6 +184,10 @@ namespace Ixtelin.WoWAddOnSyncing {
 
 		private void DoCheckUserSettings() {
 			try {
+				// The flag is cleared before the check, even one that fails, so a failed check is
+				// not retried until the next change request, and a request made while the check
+				// runs starts another one.
+				checkUserSettingsChange		= false;
 				if (WoWUtilities.isWoWInstalled) {
 					_logger.Debug("{0}: WoW is installed", MethodBase.GetCurrentMethod().Name);
 
@@ -190,22 +200,23 @@ namespace Ixtelin.WoWAddOnSyncing {
 							// Needs at least one account, and the first entry must not be empty.
 							if (0 < WoWSyncAddOnNaga.WoWAccountList.Length && "" != WoWSyncAddOnNaga.WoWAccountList[0]) {
 								/// Setup for automatically saving 'Naga' configuration files.
-
-								if (nagaSync == null) {
-									nagaSync = new WoWSyncAddOnNaga(_controller, _moduleInfo);
-									if (nagaSync != null) {
-										_logger.Debug("{0}: Begin watching for changes to settings", MethodBase.GetCurrentMethod().Name);
-										nagaSync.startWatching();
-									} else {
-										_logger.Debug("{0}: Failed to create [WoWSyncAddOnNaga] object", MethodBase.GetCurrentMethod().Name);
+								lock (nagaSyncLock) {
+									if (nagaSync == null) {
+										nagaSync = new WoWSyncAddOnNaga(_controller, _moduleInfo);
+										if (nagaSync != null) {
+											_logger.Debug("{0}: Begin watching for changes to settings", MethodBase.GetCurrentMethod().Name);
+											nagaSync.startWatching();
+										} else {
+											_logger.Debug("{0}: Failed to create [WoWSyncAddOnNaga] object", MethodBase.GetCurrentMethod().Name);
+										}
 									}
-								}
 
-								if (nagaSync != null) {
-									_logger.Debug("{0}: Check for WoW AddOn Updates", MethodBase.GetCurrentMethod().Name);
-									nagaSync.UpdateNagaAddOn();
-									_logger.Debug("{0}: Check for updated settings", MethodBase.GetCurrentMethod().Name);
-									nagaSync.checkForUpdatedSettings();
+									if (nagaSync != null) {
+										_logger.Debug("{0}: Check for WoW AddOn Updates", MethodBase.GetCurrentMethod().Name);
+										nagaSync.UpdateNagaAddOn();
+										_logger.Debug("{0}: Check for updated settings", MethodBase.GetCurrentMethod().Name);
+										nagaSync.checkForUpdatedSettings();
+									}
 								}
 							}
 							else {
@@ -222,10 +233,6 @@ namespace Ixtelin.WoWAddOnSyncing {
 			}
 			catch (Exception e) {
 				_logger.Debug("{0}: {1}", MethodBase.GetCurrentMethod().Name, e);
-			} finally {
-				// The flag is cleared even when the check fails. A failed check is therefore not
-				// retried until the next change request.
-				checkUserSettingsChange		= false;
 			}
 		}
 
@@ -329,10 +336,13 @@ namespace Ixtelin.WoWAddOnSyncing {
 				userSettingsWatcher.EnableRaisingEvents	= this.userIsLoggedIn;
 			}
 
-			// Stops and drops the instance so the next user starts from scratch.
-			if (nagaSync != null) {
-				nagaSync.stopWatching();
-				nagaSync	= null;
+			// Stops and drops the instance so the next user starts from scratch; a check that is
+			// running ends first.
+			lock (nagaSyncLock) {
+				if (nagaSync != null) {
+					nagaSync.stopWatching();
+					nagaSync	= null;
+				}
 			}
 		}
 		#endregion

@@ -41,7 +41,7 @@ namespace Ixtelin.WoWAddOnSyncing {
 					/// get a list of the proceses while WoW is alive
 					Process[]	processList	= Process.GetProcesses();
 					// Any process whose executable path contains the install path counts as the
-					// game running.
+					// game running; with no install path nothing does.
 					String		needle		= GetWoWInstallPath();
 					foreach (Process p in processList) {
 						string fullPath	= "<unknown>";
@@ -51,12 +51,13 @@ namespace Ixtelin.WoWAddOnSyncing {
 							fullPath	= p.MainModule.FileName;
 						}
 						catch (Exception e) {
-							System.Windows.Forms.MessageBox.Show(String.Format("{0} is running in 64-bit mode.\n\n{1}", p.ProcessName, e));
+							_logger.Debug("{0} is running in 64-bit mode.\n\n{1}", p.ProcessName, e);
 						}
 
-						if (fullPath.Contains(needle)) {
+						if (!String.IsNullOrEmpty(needle) && fullPath.Contains(needle)) {
 							rc		= true;
 						}
+						p.Dispose();
 					}
 
 				}

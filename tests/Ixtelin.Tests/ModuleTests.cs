@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Ionic.Zip;
 using Ixtelin.Emily.Common;
 using Ixtelin.Emily.UISDK;
@@ -289,6 +290,31 @@ namespace Ixtelin.Tests
             Assert.True(WaitFor(() => Logged("Archive entry is outside the destination folder") == 1));
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(wow, "Interface", "AddOns")));
             Assert.False(File.Exists(Path.Combine(wow, "Naga.toc")));
+        }
+
+        // W1's store and WoW's state on plain input: a key not stored yet reads null, a compressed
+        // entry is unpacked into a file that does not exist yet, a missing one reads false, and
+        // WoW without an install location is not running.
+        [Fact]
+        public void WoWSyncEntriesAndStateWithoutTheFilesOrTheFolder()
+        {
+            Assert.Null(new NagaSettings()["new.lua"]);
+            string wow = TestUtil.NewFolder("wowzip");
+            Storage.WriteSetting(WoWSettings, "kWoWInstallationLocation", wow);
+            MemoryStream packed = new MemoryStream();
+            using (System.IO.Compression.GZipStream gzip = new System.IO.Compression.GZipStream(packed, System.IO.Compression.CompressionMode.Compress, true))
+                gzip.Write(Encoding.UTF8.GetBytes("keys = 3"), 0, 8);
+            WoWSyncFileStorage entry = new WoWSyncFileStorage { type = WoWSyncFileStorageType.WoWFileStorageType_Zip, relativePath = Path.DirectorySeparatorChar + "new.lua", data = packed.ToArray(), version = new WoWSyncVersion(1, 0, 0, 0) };
+            Assert.True(entry.writeData());
+            Assert.Equal("keys = 3", File.ReadAllText(Path.Combine(wow, "new.lua")));
+            entry.relativePath = Path.DirectorySeparatorChar + "missing.lua";
+            Assert.False(entry.readData());
+
+            Storage.WriteSetting(WoWSettings, "kWoWInstallationLocation", "");
+            Task<bool> running = Task.Run(() => WoWUtilities.isWoWRunning);
+            Assert.True(running.Wait(30000));
+            Assert.False(running.Result);
+            Directory.Delete(WoWSettings.FolderName, true);
         }
 
         [Fact]
