@@ -29,11 +29,11 @@ namespace Ixtelin.Emily.Common
             new structLocale(enumLocale.LOCALE_CHINESETRADITIONAL,  "繁體中文", "zh-HK", "Microsoft YaHei", 1028, "10416"),
             new structLocale(enumLocale.LOCALE_FRENCH,  "Français", "fr", "Segoe UI", 1036, "10345"),
             new structLocale(enumLocale.LOCALE_GERMAN,  "Deutsch", "de", "Segoe UI", 1031, "10346"),
-            new structLocale(enumLocale.LOCALE_KOREAN,  "한국어", "ko", "en-US", 1042, "2"),
-            new structLocale(enumLocale.LOCALE_JAPANESE, "日本語", "ja", "en-US", 1041, "10347"),
-            new structLocale(enumLocale.LOCALE_RUSSIAN,  "Русский", "ru", "en-US", 1049, "10353"),
-            new structLocale(enumLocale.LOCALE_SPANISH, "Español", "es", "en-US", 1034, "10351"),
-            new structLocale(enumLocale.LOCALE_PORTUGUESE,  "Português", "pt-BR", "en-US", 1046, "pt-BR")});
+            new structLocale(enumLocale.LOCALE_KOREAN,  "한국어", "ko", "Segoe UI", 1042, "2"),
+            new structLocale(enumLocale.LOCALE_JAPANESE, "日本語", "ja", "Segoe UI", 1041, "10347"),
+            new structLocale(enumLocale.LOCALE_RUSSIAN,  "Русский", "ru", "Segoe UI", 1049, "10353"),
+            new structLocale(enumLocale.LOCALE_SPANISH, "Español", "es", "Segoe UI", 1034, "10351"),
+            new structLocale(enumLocale.LOCALE_PORTUGUESE,  "Português", "pt-BR", "Segoe UI", 1046, "pt-BR")});
 
 
         /// <summary>
@@ -132,6 +132,7 @@ namespace Ixtelin.Emily.Common
                             curLang = LANGUAGE_DEFAULT_KEY;
                         }
                     }
+                    key.Close();
                 }
 
                 structLocale localeInfo = this.getLocaleInfo(curLang);

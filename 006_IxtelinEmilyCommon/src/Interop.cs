@@ -221,9 +221,9 @@ namespace Ixtelin.Emily.Common
                 // Check for error return from the call - non zero pointer
                 if (dllPtr == IntPtr.Zero)
                 {
-                    // SetLastError is set on the import, so the code reads the error straight
-                    // after the failing call, before any other API call can overwrite it.
-                    uint lastError = Interop.GetLastError();
+                    // SetLastError is set on the import, so the runtime saved the error straight
+                    // after the failing call, before any other API call could overwrite it.
+                    uint lastError = (uint)Marshal.GetLastWin32Error();
                     _logger.Debug("Failed to load library {0} Last error = {1}", dllName, lastError);
                 }
             }
@@ -454,6 +454,7 @@ namespace Ixtelin.Emily.Common
                         }
                     }
 
+                    System.Runtime.InteropServices.Marshal.Release(iUnknown);
                     found = true;
                 }
             }
@@ -741,6 +742,7 @@ namespace Ixtelin.Emily.Common
                             }
                         }
                     }
+                    System.Runtime.InteropServices.Marshal.Release(iUnknown);
                     found = true;
                 }
             }
@@ -834,6 +836,7 @@ namespace Ixtelin.Emily.Common
                         }
                     }
 
+                    System.Runtime.InteropServices.Marshal.Release(iUnknown);
                     found = true;
 
                 }
@@ -916,6 +919,7 @@ namespace Ixtelin.Emily.Common
                             }
                         }
                     }
+                    System.Runtime.InteropServices.Marshal.Release(iUnknown);
                     found = true;
                 }
             }

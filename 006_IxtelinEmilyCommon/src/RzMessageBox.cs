@@ -123,6 +123,7 @@ namespace Ixtelin.Emily.Common
             // Blocks until a key or button handler sets DialogResult, which closes the modal form.
             dr = mbox.ShowDialog();
             dialogResult = DialogResult.Yes == dr;
+            mbox.Dispose();
             mbox = null;
             return dialogResult;
         }

@@ -93,11 +93,11 @@ namespace Ixtelin.Emily.Common
             {
                 string[] regnames = key.GetValueNames();
 
-                if (regnames.Contains(@"manufacturer"))
+                if (regnames.Contains(@"SystemManufacturer"))
                 {
                     // Using "as string" gives null for values that are not strings, and that also
                     // sends them on to the management query fallback.
-                    Manufacturer = key.GetValue(@"manufacturer") as string;
+                    Manufacturer = key.GetValue(@"SystemManufacturer") as string;
                 }
                 if (regnames.Contains(@"SystemProductName"))
                 {
@@ -107,6 +107,7 @@ namespace Ixtelin.Emily.Common
                 {
                     SKUNumber = key.GetValue(@"SystemSKU") as string;
                 }
+                key.Close();
             }
 
             if (string.IsNullOrEmpty(Manufacturer))
@@ -138,7 +139,7 @@ namespace Ixtelin.Emily.Common
             PlatForm = new XElement(@"platform",
                         new XElement(@"osname", this.OSName),
                         new XElement(@"osversion", this.OSVersion),
-                        new XElement(@"locale", @"en"),
+                        new XElement(@"locale", this.Locale),
                         new XElement(@"architecture", maxstr(this.Architecture, 20)),
                         new XElement(@"manufacturer", maxstr(this.Manufacturer, 20)),
                         new XElement(@"model", maxstr(this.Model, 20)),

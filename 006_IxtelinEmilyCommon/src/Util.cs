@@ -229,32 +229,35 @@ namespace Ixtelin.Emily.Common
 
         private static string GetMACAddress(bool bIPEnabled)
         {
-            ManagementClass mcMgmtClass = new ManagementClass(@"Win32_NetworkAdapterConfiguration");
-            ManagementObjectCollection moc = mcMgmtClass.GetInstances();
-            string strret = string.Empty;
-            // Keeps the first adapter that matches and skips descriptions containing "VPN"
-            // (case-sensitive), but keeps looping so that every object gets disposed.
-            foreach (ManagementObject objmc in moc)
+            using (ManagementClass mcMgmtClass = new ManagementClass(@"Win32_NetworkAdapterConfiguration"))
+            using (ManagementObjectCollection moc = mcMgmtClass.GetInstances())
             {
-                string sDesc = (string)objmc[@"Description"];
-                if (strret == string.Empty)
+                string strret = string.Empty;
+                // Keeps the first adapter that matches and skips descriptions containing "VPN"
+                // (case-sensitive), but keeps looping so that every object gets disposed, and the
+                // one a failure stops at is disposed too.
+                foreach (ManagementObject objmc in moc)
+                using (objmc)
                 {
-                    bool bipe = (bool)objmc[@"IPEnabled"];
-                    object o = objmc[@"MACAddress"];
-                    if (!bIPEnabled || bipe)
+                    string sDesc = (string)objmc[@"Description"];
+                    if (strret == string.Empty)
                     {
-                        if (sDesc.IndexOf(@"VPN", 0, StringComparison.InvariantCulture) == -1)
+                        bool bipe = (bool)objmc[@"IPEnabled"];
+                        object o = objmc[@"MACAddress"];
+                        if (!bIPEnabled || bipe)
                         {
-                            if (o != null)
+                            if (sDesc.IndexOf(@"VPN", 0, StringComparison.InvariantCulture) == -1)
                             {
-                                strret = o.ToString();
+                                if (o != null)
+                                {
+                                    strret = o.ToString();
+                                }
                             }
                         }
                     }
                 }
-                objmc.Dispose();
+                return strret;
             }
-            return strret;
         }
 
 
@@ -269,9 +272,10 @@ namespace Ixtelin.Emily.Common
 
             try
             {
-                ManagementClass mcMgmtClass = new ManagementClass(strMgmtClass);
-                ManagementObjectCollection moc = mcMgmtClass.GetInstances();
+                using (ManagementClass mcMgmtClass = new ManagementClass(strMgmtClass))
+                using (ManagementObjectCollection moc = mcMgmtClass.GetInstances())
                 foreach (ManagementObject objmc in moc)
+                using (objmc)
                 {
                     if (objmc.Properties[strPropertyName].Value != null)
                     {
