@@ -502,7 +502,7 @@ namespace Ixtelin.UpdateClient
         {
             bool retVal = false;
 
-            if (0 == UpdaterWorkList.Current.UpdatesRequired)
+            if (null == UpdaterWorkList.Current || 0 == UpdaterWorkList.Current.UpdatesRequired)
             {
                 _logger.Debug(@"{0} - DRGB, you updated, but there are no updates here. Lodge a report with the dev team.", MethodBase.GetCurrentMethod().Name); // to my log.                
             }
@@ -1005,12 +1005,13 @@ namespace Ixtelin.UpdateClient
                 aRequest.EnableSsl = true;
                 aRequest.Method = WebRequestMethods.Ftp.DownloadFile;
 
-                FtpWebResponse response = (FtpWebResponse)aRequest.GetResponse();
-                StreamReader reader = new StreamReader(response.GetResponseStream());
-                String str = reader.ReadToEnd();
-                productList = XDocument.Parse(str);
-
-                response.Close();
+                // The response and its reader are closed when the download or the parse fails too.
+                using (FtpWebResponse response = (FtpWebResponse)aRequest.GetResponse())
+                using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                {
+                    String str = reader.ReadToEnd();
+                    productList = XDocument.Parse(str);
+                }
             }
             catch (Exception ex)
             {

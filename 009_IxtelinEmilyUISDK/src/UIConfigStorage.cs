@@ -105,9 +105,14 @@ namespace Ixtelin.Emily.UISDK
                         ProjectFolder = @"Devices\" + deviceDirInfo.Name
                     };
 
-                    // The cast yields null if the loaded object is not a PluginInfo, and the next
-                    // line would then throw.
+                    // The cast yields null if the loaded object is not a PluginInfo; such a folder, or
+                    // one whose description names no assembly, is skipped too.
                     PluginInfo pluginInfo = IxtelinStorable.LoadObject(typeof(PluginInfo), storageSpec, _deviceInfoFileName) as PluginInfo;
+                    if (pluginInfo == null || string.IsNullOrEmpty(pluginInfo.AssemblyName))
+                    {
+                        _logger.Debug("Invalid device folder found - {0}, skipped", deviceDirInfo.Name);
+                        continue;
+                    }
                     // The DLL path is built from the per-device folder plus the assembly name read
                     // from the description file.
                     pluginInfo.DLLLoadPath = Path.Combine(storageSpec.FolderName, pluginInfo.AssemblyName);
