@@ -502,7 +502,8 @@ namespace Ixtelin.UpdateClient
         {
             bool retVal = false;
 
-            if (null == UpdaterWorkList.Current || 0 == UpdaterWorkList.Current.UpdatesRequired)
+            UpdaterWorkList current = UpdaterWorkList.Current;
+            if (null == current || 0 == current.UpdatesRequired)
             {
                 _logger.Debug(@"{0} - DRGB, you updated, but there are no updates here. Lodge a report with the dev team.", MethodBase.GetCurrentMethod().Name); // to my log.                
             }

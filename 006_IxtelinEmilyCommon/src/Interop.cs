@@ -140,9 +140,6 @@ namespace Ixtelin.Emily.Common
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern IntPtr LoadLibrary(string lpFileName);
 
-        [DllImport("kernel32.dll")]
-        private static extern uint GetLastError();
-
         [DllImport("kernel32")]
         public extern static bool FreeLibrary(IntPtr hLibModule);
 
