@@ -112,33 +112,33 @@ namespace Ixtelin.UpdateManager
 							if (null != uninstallerElement)
 							{
 								// Retrieve all the uninstaller's properties
-								foreach (XElement elemet in uninstallerElement.Elements())
+								foreach (XElement element in uninstallerElement.Elements())
 								{
 									try
 									{
 										// Elements with empty text are skipped, so an empty
 										// Executable leaves the outer value as an empty string and
 										// the caller falls back to searching for an executable.
-										if (string.IsNullOrEmpty(elemet.Value))
+										if (string.IsNullOrEmpty(element.Value))
 										{
 											continue;
 										}
-										string key = elemet.Name.LocalName;
+										string key = element.Name.LocalName;
 										// Element names are matched case-insensitively, so
 										// "Executable" and "EXECUTABLE" are treated the same. If
 										// an element repeats, the last one wins.
 										switch (key.ToLower(System.Globalization.CultureInfo.InvariantCulture))
 										{
 											case "executable":
-												_logger.Debug("{0}: Found element: [{1}] = [{2}]", MethodInfo.GetCurrentMethod().Name, key, elemet.Value.ToString());
-												executable = Path.Combine(pathname, elemet.Value);
+												_logger.Debug("{0}: Found element: [{1}] = [{2}]", MethodInfo.GetCurrentMethod().Name, key, element.Value.ToString());
+												executable = Path.Combine(pathname, element.Value);
 												break;
 											case "arguments":
-												_logger.Debug("{0}: Found element: [{1}] = [{2}]", MethodInfo.GetCurrentMethod().Name, key, elemet.Value.ToString());
-												arguments = elemet.Value;
+												_logger.Debug("{0}: Found element: [{1}] = [{2}]", MethodInfo.GetCurrentMethod().Name, key, element.Value.ToString());
+												arguments = element.Value;
 												break;
 											default:
-												_logger.Debug("{0}: Found unrecognized element: [{1}] = [{2}]", MethodInfo.GetCurrentMethod().Name, key, elemet.Value.ToString());
+												_logger.Debug("{0}: Found unrecognized element: [{1}] = [{2}]", MethodInfo.GetCurrentMethod().Name, key, element.Value.ToString());
 												break;
 										}
 									}
@@ -188,15 +188,15 @@ namespace Ixtelin.UpdateManager
 						_logger.Debug("{0}: Found {1} file(s) in [{2}]", MethodInfo.GetCurrentMethod().Name, files.Length, uninstallerFolder);
 
 						// Obtain path of executable
-						string uninstabllerPath = "";
+						string uninstallerPath = "";
 						string arguments = "";
-						ParseUninstallerConfigFile(uninstallerFolder, out uninstabllerPath, out arguments);
+						ParseUninstallerConfigFile(uninstallerFolder, out uninstallerPath, out arguments);
 						// A configured executable that does not exist on disk counts as no
 						// configuration, and the folder is searched for an executable instead.
-						if (string.IsNullOrEmpty(uninstabllerPath) || !File.Exists(uninstabllerPath))
+						if (string.IsNullOrEmpty(uninstallerPath) || !File.Exists(uninstallerPath))
 						{
 							// Failure --> look for .EXEs
-							uninstabllerPath = "";
+							uninstallerPath = "";
 							foreach (string filepath in files)
 							{
 								_logger.Debug("{0}: Checking \"launchability\" of [{1}]", MethodInfo.GetCurrentMethod().Name, Path.GetFileName(filepath));
@@ -209,24 +209,24 @@ namespace Ixtelin.UpdateManager
 									if (File.Exists(filepath))
 									{
 										_logger.Debug("{0}: [{1}] exists, so we'll use it", MethodInfo.GetCurrentMethod().Name, Path.GetFileName(filepath));
-										uninstabllerPath = filepath;
+										uninstallerPath = filepath;
 										break;
 									}
 								}
 							}
 						}
 
-						if (!string.IsNullOrEmpty(uninstabllerPath))
+						if (!string.IsNullOrEmpty(uninstallerPath))
 						{
 							try
 							{
 								// Launch uninstaller
-								_logger.Debug("{0}: Launch [{1}]", MethodInfo.GetCurrentMethod().Name, uninstabllerPath);
-								string workingDirectory = Path.GetDirectoryName(uninstabllerPath);
+								_logger.Debug("{0}: Launch [{1}]", MethodInfo.GetCurrentMethod().Name, uninstallerPath);
+								string workingDirectory = Path.GetDirectoryName(uninstallerPath);
 								// Arguments from the config file are kept even when the fallback
 								// executable is used instead of the configured one.
-								RzProcess uninstallProcess = Utilities.LaunchApp(uninstabllerPath, arguments, workingDirectory, true, true);
-								_logger.Debug("{0}: Returned from [{1}] with exit code: {2}; ", MethodInfo.GetCurrentMethod().Name, uninstabllerPath, uninstallProcess.ExitCode);
+								RzProcess uninstallProcess = Utilities.LaunchApp(uninstallerPath, arguments, workingDirectory, true, true);
+								_logger.Debug("{0}: Returned from [{1}] with exit code: {2}; ", MethodInfo.GetCurrentMethod().Name, uninstallerPath, uninstallProcess.ExitCode);
 								// This exit code is the only signal treated as needing a reboot.
 								// Any other code, including a failure, leaves the flag unchanged.
 								if (45063 == uninstallProcess.ExitCode)
@@ -238,7 +238,7 @@ namespace Ixtelin.UpdateManager
 							}
 							catch (Exception exception)
 							{
-								_logger.Debug("{0}: Failed to launch [{1}]; [{2}]", MethodInfo.GetCurrentMethod().Name, uninstabllerPath, exception.ToString());
+								_logger.Debug("{0}: Failed to launch [{1}]; [{2}]", MethodInfo.GetCurrentMethod().Name, uninstallerPath, exception.ToString());
 							}
 						}
 					}
