@@ -130,15 +130,15 @@ namespace Ixtelin.UpdateManager
 										switch (key.ToLower(System.Globalization.CultureInfo.InvariantCulture))
 										{
 											case "executable":
-												_logger.Debug("{0}: Found element: [{1}] = [{2}]", MethodInfo.GetCurrentMethod().Name, key, element.Value.ToString());
+												_logger.Debug("{0}: Found element: [{1}] = [{2}]", MethodInfo.GetCurrentMethod().Name, key, element.Value);
 												executable = Path.Combine(pathname, element.Value);
 												break;
 											case "arguments":
-												_logger.Debug("{0}: Found element: [{1}] = [{2}]", MethodInfo.GetCurrentMethod().Name, key, element.Value.ToString());
+												_logger.Debug("{0}: Found element: [{1}] = [{2}]", MethodInfo.GetCurrentMethod().Name, key, element.Value);
 												arguments = element.Value;
 												break;
 											default:
-												_logger.Debug("{0}: Found unrecognized element: [{1}] = [{2}]", MethodInfo.GetCurrentMethod().Name, key, element.Value.ToString());
+												_logger.Debug("{0}: Found unrecognized element: [{1}] = [{2}]", MethodInfo.GetCurrentMethod().Name, key, element.Value);
 												break;
 										}
 									}
@@ -178,12 +178,11 @@ namespace Ixtelin.UpdateManager
 				string[] uninstallerFolders = Directory.GetDirectories(pathname);
 				_logger.Debug("{0}: Found {1} uninstallerFolder folders", MethodInfo.GetCurrentMethod().Name, uninstallerFolders.Length);
 				// Identify and launch all installers in this folder
-				foreach (string folder in uninstallerFolders)
+				foreach (string uninstallerFolder in uninstallerFolders)
 				{
-					_logger.Debug("========== {0}: Working on [{1}]", MethodInfo.GetCurrentMethod().Name, Path.GetFileName(folder));
+					_logger.Debug("========== {0}: Working on [{1}]", MethodInfo.GetCurrentMethod().Name, Path.GetFileName(uninstallerFolder));
 					try
 					{
-						string uninstallerFolder = folder;
 						string[] files = Directory.GetFiles(uninstallerFolder);
 						_logger.Debug("{0}: Found {1} file(s) in [{2}]", MethodInfo.GetCurrentMethod().Name, files.Length, uninstallerFolder);
 
