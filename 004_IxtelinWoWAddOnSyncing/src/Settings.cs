@@ -24,14 +24,14 @@ namespace Ixtelin.WoWAddOnSyncing
 
 		public WoWSyncSettings Load()
 		{
-			WoWSyncSettings loadedObject = LoadObject( typeof( WoWSyncSettings ), spec001, defaultSettingName ) as WoWSyncSettings;
+			WoWSyncSettings loadedObject = LoadObject( typeof( WoWSyncSettings ), storageSpec, defaultSettingName ) as WoWSyncSettings;
 
 			// A copy found somewhere other than local storage is saved back, so later loads find a
 			// local copy.
 			if( loadedObject != null )
 			{
-				if( spec001.LoadResultLocal != Storage_LoadResult.Success )
-					loadedObject.SaveStorage( spec001, defaultSettingName );
+				if( storageSpec.LoadResultLocal != Storage_LoadResult.Success )
+					loadedObject.SaveStorage( storageSpec, defaultSettingName );
 
 				return loadedObject;
 			}
@@ -40,7 +40,7 @@ namespace Ixtelin.WoWAddOnSyncing
 				// Create new settings
 				loadedObject = new WoWSyncSettings();
 				// A first run saves empty defaults, so the next load finds a file.
-				loadedObject.SaveStorage( spec001, defaultSettingName );
+				loadedObject.SaveStorage( storageSpec, defaultSettingName );
 
 				return loadedObject;
 			}
@@ -48,11 +48,11 @@ namespace Ixtelin.WoWAddOnSyncing
 
 		public void Save()
 		{
-			SaveStorage( spec001, defaultSettingName );
+			SaveStorage( storageSpec, defaultSettingName );
 		}
 
 		private static string defaultSettingName = "WoWSyncSettings.xml";
-		public static StorageSpecification spec001 = new StorageSpecification()
+		public static StorageSpecification storageSpec = new StorageSpecification()
         {
             UserPreference = Storage_UserPreference.PerUser,
             Project = Storage_Project.Emily,
@@ -116,19 +116,19 @@ namespace Ixtelin.WoWAddOnSyncing
 
 		public void Save()
 		{
-			SaveStorage( spec001, defaultSettingName );
+			SaveStorage( storageSpec, defaultSettingName );
 		}
 
 		public void SaveAs( string settingName )
 		{
-			SaveStorage( spec001, settingName );
+			SaveStorage( storageSpec, settingName );
 		}
 
 		public static NagaSettings LoadLatest( string settingName )
 		{
 			// Any load, including a fresh empty one, is written back under the same name, so the
 			// local copy tracks the newest one found.
-			NagaSettings loadedObject = LoadObject( typeof( NagaSettings ), spec001, settingName ) as NagaSettings;
+			NagaSettings loadedObject = LoadObject( typeof( NagaSettings ), storageSpec, settingName ) as NagaSettings;
 
 			if( loadedObject == null )
 			{
@@ -136,7 +136,7 @@ namespace Ixtelin.WoWAddOnSyncing
 				loadedObject = new NagaSettings();
 			}
 
-			loadedObject.SaveStorage( spec001, settingName );
+			loadedObject.SaveStorage( storageSpec, settingName );
 
 			return loadedObject;
 		}
@@ -150,7 +150,7 @@ namespace Ixtelin.WoWAddOnSyncing
 		/// <summary>
 		/// May load from the cloud; saves only go local.
 		/// </summary>
-		private static StorageSpecification spec001 = new StorageSpecification()
+		private static StorageSpecification storageSpec = new StorageSpecification()
         {
             UserPreference = Storage_UserPreference.PerUser,
             Project = Storage_Project.Emily,
