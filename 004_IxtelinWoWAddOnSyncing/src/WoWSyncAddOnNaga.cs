@@ -367,9 +367,9 @@ namespace Ixtelin.WoWAddOnSyncing
 			IEnumerable<string> versionSetting =
 				from setting in properties
 				select new { setting, words = setting.Split( new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries ) }
-				into b
-				where b.words.Distinct().Intersect( wordsToMatch ).Count() == wordsToMatch.Count()
-				select b.setting;
+				into line
+				where line.words.Distinct().Intersect( wordsToMatch ).Count() == wordsToMatch.Count()
+				select line.setting;
 
 			// Zero or several matching lines give null rather than picking one.
 			if( 1 == versionSetting.Count() )
@@ -432,11 +432,11 @@ namespace Ixtelin.WoWAddOnSyncing
 					try
 					{
 						_logger.Debug( "{0}: Reading [{1}]", MethodInfo.GetCurrentMethod().Name, fileToInstall );
-						using( Ionic.Zip.ZipFile fi = Ionic.Zip.ZipFile.Read( fileToInstall ) )
+						using( Ionic.Zip.ZipFile zipFile = Ionic.Zip.ZipFile.Read( fileToInstall ) )
 						{
 							// Every entry is checked before extraction, so one bad entry aborts the
 							// install with nothing extracted.
-							foreach( ZipEntry entry in fi )
+							foreach( ZipEntry entry in zipFile )
 							{
 								if( !isInsideFolder( destinationFolder, entry.FileName ) )
 								{
@@ -446,7 +446,7 @@ namespace Ixtelin.WoWAddOnSyncing
 
 							_logger.Debug( "{0}: Extracting to [{1}]", MethodInfo.GetCurrentMethod().Name, destinationFolder );
 							// Existing add-on files are overwritten without prompting.
-							fi.ExtractAll( destinationFolder, ExtractExistingFileAction.OverwriteSilently );
+							zipFile.ExtractAll( destinationFolder, ExtractExistingFileAction.OverwriteSilently );
 						}
 						_logger.Debug( "{0}: Extraction completed successfully", MethodInfo.GetCurrentMethod().Name );
 						status = true;

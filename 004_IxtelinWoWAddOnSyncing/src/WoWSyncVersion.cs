@@ -4,11 +4,11 @@ namespace Ixtelin.WoWAddOnSyncing {
 	[Serializable]
 	public class WoWSyncVersion {
 
-		public WoWSyncVersion(int m1, int m2, int b, int r) {
-			major		= m1;
-			minor		= m2;
-			build		= b;
-			revision	= r;
+		public WoWSyncVersion(int majorNumber, int minorNumber, int buildNumber, int revisionNumber) {
+			major		= majorNumber;
+			minor		= minorNumber;
+			build		= buildNumber;
+			revision	= revisionNumber;
 		}
 
 		public WoWSyncVersion(string vString) {
