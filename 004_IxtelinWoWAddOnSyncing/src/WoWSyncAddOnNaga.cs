@@ -555,10 +555,9 @@ namespace Ixtelin.WoWAddOnSyncing
 			}
 			set
 			{
-				string location = value;
 				try
 				{
-					Singleton<MainStorage>.Instance.WriteSetting( wowInstallationSpec, Properties.Resources.kWoWInstallationLocation, location );
+					Singleton<MainStorage>.Instance.WriteSetting( wowInstallationSpec, Properties.Resources.kWoWInstallationLocation, value );
 				}
 				catch( Exception e )
 				{
