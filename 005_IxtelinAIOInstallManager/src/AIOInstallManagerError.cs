@@ -40,7 +40,7 @@ namespace Ixtelin.AIOInstallManager {
             Environment.Exit(0);
         }
 
-        private void button1_Click(object sender, EventArgs e) {
+        private void btnOK_Click(object sender, EventArgs e) {
             this.Close();
             Application.Exit();
             Environment.Exit(0);
@@ -135,7 +135,7 @@ namespace Ixtelin.AIOInstallManager {
             btnOK.TabIndex = 1;
             btnOK.Text = "OK";
             btnOK.UseVisualStyleBackColor = false;
-            btnOK.Click += button1_Click;
+            btnOK.Click += btnOK_Click;
             // 
             // label1
             // 
