@@ -1527,12 +1527,12 @@ namespace Ixtelin.UpdateClient
         /// <summary>
         /// Returns true if an update is pending, false if no updates or the device wasn't found
         /// </summary>
-        /// <param name="pid">Product ID of the device to check for updates on, must be unique</param>
+        /// <param name="device">Device to check for updates on, its product ID must be unique</param>
         /// <param name="notSupported">out: true if the device is not supported by the FSM server</param>
-        private bool CheckForDeviceUpdatesByPid(SyroTixDevice pid, out bool notSupported)
+        private bool CheckForDeviceUpdatesByPid(SyroTixDevice device, out bool notSupported)
         {
             List<IxtelinUpdate> updateList = null;
-            return this.CheckForDeviceUpdatesByPid(pid, out notSupported, out updateList);
+            return this.CheckForDeviceUpdatesByPid(device, out notSupported, out updateList);
         }
 
         /// <summary>
@@ -1545,7 +1545,7 @@ namespace Ixtelin.UpdateClient
         {
             bool updatesPending = false;
             uint pid = pDevice.pid;
-            uint vid = pid;
+            uint devicePid = pid;
             notSupported = true;
             updateList = null;
             try
@@ -1556,8 +1556,8 @@ namespace Ixtelin.UpdateClient
                     _logger.Debug(@"{0} - Going to get VDevID for bootloader.", MethodBase.GetCurrentMethod().Name); // to my log.
                     try
                     {
-                        vid = DeviceInfoUtil.GetBootloaderDeviceInfo(IXTELIN_VENDOR_ID, pid);
-                        _logger.Debug(@"{0} - Bootloader VDevID = {1}.", MethodBase.GetCurrentMethod().Name, vid); // to my log.
+                        devicePid = DeviceInfoUtil.GetBootloaderDeviceInfo(IXTELIN_VENDOR_ID, pid);
+                        _logger.Debug(@"{0} - Bootloader VDevID = {1}.", MethodBase.GetCurrentMethod().Name, devicePid); // to my log.
                     }
                     catch (Exception ex)
                     {
@@ -1565,7 +1565,7 @@ namespace Ixtelin.UpdateClient
                     }
                 }
 
-                IxtelinDevice device = new IxtelinDevice(IXTELIN_VENDOR_ID, vid);
+                IxtelinDevice device = new IxtelinDevice(IXTELIN_VENDOR_ID, devicePid);
 
                 updateList = this.GetUpdateList(device);
 
@@ -1631,17 +1631,17 @@ namespace Ixtelin.UpdateClient
 
                 // Parse response and get what value?
                 IEnumerable<XElement> productLists = result.Descendants(@"ProductList");
-                foreach (XElement productList in productLists.Descendants(@"Product"))
+                foreach (XElement product in productLists.Descendants(@"Product"))
                 {
-                    XElement productPid = productList.Element(@"WPID");
+                    XElement productPid = product.Element(@"WPID");
                     if (null != productPid)
                     {
                         if (productPid.Value == device.PID.ToString())
                         {
-                            IEnumerable<XElement> urlLists = productList.Descendants(@"DownloadURLs").Descendants(@"DownloadURL");
-                            foreach (XElement urlList in urlLists)
+                            IEnumerable<XElement> urlLists = product.Descendants(@"DownloadURLs").Descendants(@"DownloadURL");
+                            foreach (XElement downloadUrl in urlLists)
                             {
-                                string manifestURL = urlList.Element(@"URL").Value;
+                                string manifestURL = downloadUrl.Element(@"URL").Value;
                                 string manifestResult = this.emilyDownload(manifestURL);
                                 if (string.IsNullOrEmpty(manifestResult))
                                 {
@@ -1708,9 +1708,9 @@ namespace Ixtelin.UpdateClient
 
                 // Parse response and get what value?
                 IEnumerable<XElement> urlLists = result.Descendants(@"DownloadURLs").Descendants(@"DownloadURL");
-                foreach (XElement urlList in urlLists)
+                foreach (XElement downloadUrl in urlLists)
                 {
-                    string manifestURL = urlList.Element(@"URL").Value;
+                    string manifestURL = downloadUrl.Element(@"URL").Value;
                     string manifestResult = this.emilyDownload(manifestURL);
                     if (string.IsNullOrEmpty(manifestResult))
                     {
