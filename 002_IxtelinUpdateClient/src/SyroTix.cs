@@ -1050,7 +1050,7 @@ namespace Ixtelin.UpdateClient
             this.HTTPDownloadAsync(ixtelinUpdate, localPath, out downloadedFile, null);
         }
 
-        private void FTPDownload_1(IxtelinUpdate ixtelinUpdate, string localPath, out string downloadedFile)
+        private void FTPDownloadBuffered(IxtelinUpdate ixtelinUpdate, string localPath, out string downloadedFile)
         {
             string remoteFile = ixtelinUpdate.FileName;
 
