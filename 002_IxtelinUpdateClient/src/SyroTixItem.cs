@@ -22,24 +22,24 @@ namespace Ixtelin.UpdateClient
         /// <summary>
         /// Short form: empty description and notes, no restart, zero size.
         /// </summary>
-        public SyroTixItem(string n, string ov, string nv, UpdaterWorkAction a)
+        public SyroTixItem(string name, string ov, string nv, UpdaterWorkAction updateAction)
         {
-            this.Initialize(n, ov, nv, a, "", "", false, 0 );
+            this.Initialize(name, ov, nv, updateAction, "", "", false, 0 );
         }
 
-        public SyroTixItem(string n, string ov, string nv, UpdaterWorkAction a,
-                            string desc, string rn, bool r, UInt64 fs)
+        public SyroTixItem(string name, string ov, string nv, UpdaterWorkAction updateAction,
+                            string desc, string rn, bool restart, UInt64 fs)
         {
-            this.Initialize(n, ov, nv, a, desc, rn, r, fs);
+            this.Initialize(name, ov, nv, updateAction, desc, rn, restart, fs);
         }
 
-        private void Initialize(string n, string ov, string nv, UpdaterWorkAction a,
+        private void Initialize(string name, string ov, string nv, UpdaterWorkAction updateAction,
                                 string desc, string rn, bool restart, UInt64 fs)
         {
-            moduleName = n;
+            moduleName = name;
             oldVersion = ov;
             newVersion = nv;
-            action = a;
+            action = updateAction;
             this.description = desc;
             this.releaseNotes = rn;
             this.restartRequired = restart;
