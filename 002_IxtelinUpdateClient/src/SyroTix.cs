@@ -1216,7 +1216,7 @@ namespace Ixtelin.UpdateClient
                                         }
                                         finally
                                         {
-                                            if (writer != null) ((IDisposable)writer).Dispose();
+                                            if (writer != null) writer.Dispose();
                                         }
                                         _logger.Debug(@"Download complete to " + path); // to my log.
                                     }
@@ -1228,7 +1228,7 @@ namespace Ixtelin.UpdateClient
                                 }
                                 finally
                                 {
-                                    if (reader != null) ((IDisposable)reader).Dispose();
+                                    if (reader != null) reader.Dispose();
                                 }
                             }
                             catch (Exception ex)
