@@ -980,9 +980,7 @@ namespace Ixtelin.UpdateClient
                                           X509Chain chain,
                                           SslPolicyErrors policyErrors)
         {
-            Boolean isOk = (policyErrors == SslPolicyErrors.None);
-
-            return isOk;
+            return (policyErrors == SslPolicyErrors.None);
         }
 
         /// <summary>
@@ -1314,7 +1312,6 @@ namespace Ixtelin.UpdateClient
             {
                 try
                 {
-                    AutoResetEvent waitPoint = new AutoResetEvent(false);
                     IxtelinDownloadDetails ixtelinDownload = new IxtelinDownloadDetails(new AutoResetEvent(false));
 
                     // hook the certificate validation
@@ -1608,9 +1605,7 @@ namespace Ixtelin.UpdateClient
             // we grab an xml file using the manifest
             XDocument document = this.GetManifest(manifest);
 
-            List<IxtelinUpdate> returnList = IxtelinUpdate.ParseModuleList(document);
-
-            return returnList;
+            return IxtelinUpdate.ParseModuleList(document);
         }
 
         #endregion
