@@ -1882,7 +1882,6 @@ namespace Ixtelin.UpdateClient
             {
                 this._firmwareVersion = @"0.0.0.0";
                 this.pid = aPid;
-                this._firmwareVersion = "0.0.0.0";
             }
 
             /// <summary>
