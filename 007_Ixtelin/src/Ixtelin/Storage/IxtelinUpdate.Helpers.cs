@@ -9,7 +9,7 @@ namespace Ixtelin.Storage
         /// <summary>
         /// Notes a manifest field whose value this client cannot take; the value is left out.
         /// </summary>
-        private static void STOMP(string name, string value)
+        private static void LogValueNotTaken(string name, string value)
         {
             logger.Debug("{0}: value of {1} not taken [{2}]", MethodBase.GetCurrentMethod().Name, name, value);
         }

@@ -762,7 +762,7 @@ namespace Ixtelin.Storage
                             }
                             catch
                             {
-                                STOMP(xItem.Name.LocalName, xItem.Value);
+                                LogValueNotTaken(xItem.Name.LocalName, xItem.Value);
                                 this.USBProductID = 0;
                             }
                             break;
@@ -772,7 +772,7 @@ namespace Ixtelin.Storage
                             this.USBVendorID = UInt64.Parse(xItem.Value);
                             break;
                         case "usb_vid_pid_list":
-                            STOMP(xItem.Name.LocalName, xItem.Value);
+                            LogValueNotTaken(xItem.Name.LocalName, xItem.Value);
                             break;
                         case "version":
                             this.Version = xItem.Value;
