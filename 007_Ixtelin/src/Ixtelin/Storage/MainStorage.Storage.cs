@@ -19,8 +19,8 @@ namespace Ixtelin.Storage
         public const string StorageRootFolder = "Ixtelin";
 
         private static readonly ILogger logger = new Log4netLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        private NeedUserConsentDelegate lq;
-        private CheckTOSConsentDelegate lt;
+        private NeedUserConsentDelegate needUserConsent;
+        private CheckTOSConsentDelegate checkTOSConsent;
         private readonly Timer RefreshTimer;
         private BigDataPushJob bigDataPushJob;
         private EndpointAccountManager accountManager;
@@ -32,8 +32,8 @@ namespace Ixtelin.Storage
 
         public event NeedUserConsentDelegate NeedUserConsent
         {
-            add { lq += value; }
-            remove { lq -= value; }
+            add { needUserConsent += value; }
+            remove { needUserConsent -= value; }
         }
 
         private MainStorage()

@@ -326,7 +326,7 @@ namespace Ixtelin.Storage
                     {
                         // Copied to a local first, so a handler removed by another thread between
                         // the null check and the call cannot make the call fail.
-                        NeedUserConsentDelegate onNeedUserConsent = lq;
+                        NeedUserConsentDelegate onNeedUserConsent = needUserConsent;
                         if (onNeedUserConsent != null)
                         {
                             onNeedUserConsent();
@@ -349,28 +349,28 @@ namespace Ixtelin.Storage
         {
             add
             {
-                CheckTOSConsentDelegate current = lt;
+                CheckTOSConsentDelegate current = checkTOSConsent;
                 CheckTOSConsentDelegate expected;
                 do
                 {
                     expected = current;
                     CheckTOSConsentDelegate combined = (CheckTOSConsentDelegate)Delegate.Combine(expected, value);
-                    // Lock-free subscribe. If another thread changed lt between the read and the
-                    // exchange, the loop retries with the newer value, so no handler is lost.
-                    current = Interlocked.CompareExchange(ref lt, combined, expected);
+                    // Lock-free subscribe. If another thread changed checkTOSConsent between the read and
+                    // the exchange, the loop retries with the newer value, so no handler is lost.
+                    current = Interlocked.CompareExchange(ref checkTOSConsent, combined, expected);
                 }
                 while (!ReferenceEquals(current, expected));
             }
             remove
             {
-                CheckTOSConsentDelegate current = lt;
+                CheckTOSConsentDelegate current = checkTOSConsent;
                 CheckTOSConsentDelegate expected;
                 do
                 {
                     expected = current;
                     // Lock-free unsubscribe, retried the same way as the add.
                     CheckTOSConsentDelegate remaining = (CheckTOSConsentDelegate)Delegate.Remove(expected, value);
-                    current = Interlocked.CompareExchange(ref lt, remaining, expected);
+                    current = Interlocked.CompareExchange(ref checkTOSConsent, remaining, expected);
                 }
                 while (!ReferenceEquals(current, expected));
             }
