@@ -28,14 +28,14 @@ namespace Ixtelin.Storage
 			this.Scope = null;
 			// Only the first errors element under any find_location counts; when there is none,
 			// Scope stays null rather than empty.
-			XElement xElement = copResponse.Descendants("find_location").Descendants("errors").FirstOrDefault<XElement>();
-			if (xElement != null)
+			XElement errors = copResponse.Descendants("find_location").Descendants("errors").FirstOrDefault<XElement>();
+			if (errors != null)
 			{
-				XElement xElement2 = xElement.Element("error_message");
+				XElement errorMessage = errors.Element("error_message");
 				// An errors element without error_message leaves Scope null.
-				if (xElement2 != null)
+				if (errorMessage != null)
 				{
-					this.Scope = xElement2.Value;
+					this.Scope = errorMessage.Value;
 				}
 			}
 		}

@@ -49,9 +49,9 @@ namespace Ixtelin.Storage
             // own current-account file.
             _folderEndpointPickerUserAccounts = string.Format(StringDecoder.Invoke(28851), Singleton<MainStorage>.Instance.Project.ToString());
 
-            var commomFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), StringDecoder.Invoke(5490));
+            var commonFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), StringDecoder.Invoke(5490));
 
-            var folderEndpoint = Path.Combine(commomFolder, _folderEndpointPicker);
+            var folderEndpoint = Path.Combine(commonFolder, _folderEndpointPicker);
             // The path runs from the shared application data folder through a fixed subfolder and
             // the RzEndpointPicker folder to the accounts entry.
             _homeFolderEndpointAccounts = Path.Combine(folderEndpoint, _strFileEndpointPickerUserAccounts);
@@ -124,27 +124,27 @@ namespace Ixtelin.Storage
         {
             // An existing account keeps its project, user and file, and only the endpoint fields
             // change below.
-            var fb = FindAccount(userName, projectName);
+            var account = FindAccount(userName, projectName);
 
-            if (fb == null)
+            if (account == null)
             {
                 var homeFolder = _homeFolderEndpointAccounts;
                 var accountName = DefaultProjectFileName;
                 var fullAccountFile = BuildAccountFilePath(homeFolder, accountName);
 
-                fb = new IxtelinEndpointAccount(projectName, userName, fullAccountFile, endpointName, endpointHash);
-                _accounts.Add(fb);
+                account = new IxtelinEndpointAccount(projectName, userName, fullAccountFile, endpointName, endpointHash);
+                _accounts.Add(account);
             }
             else
             {
-                fb.EndpointName = endpointName;
-                fb.EndpointHash = endpointHash;
+                account.EndpointName = endpointName;
+                account.EndpointHash = endpointHash;
             }
 
             // The save runs on both paths, so the file always holds the latest endpoint values.
-            fb.SaveStorage(fb.AccountFile);
+            account.SaveStorage(account.AccountFile);
 
-            return fb;
+            return account;
         }
         /// <summary>
         /// Find the current endpoint account, or create a new endpoint account

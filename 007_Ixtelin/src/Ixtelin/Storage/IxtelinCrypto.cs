@@ -14,7 +14,7 @@ namespace Ixtelin.Storage
     /// </summary>
     internal sealed class IxtelinCrypto : Singleton<IxtelinCrypto>
     {
-        SymmetricAlgorithm __algorithm;
+        SymmetricAlgorithm algorithm;
         ICryptoTransform encryptor;
         ICryptoTransform decryptor;
 
@@ -23,9 +23,9 @@ namespace Ixtelin.Storage
 
         internal IxtelinCrypto()
         {
-            __algorithm = SymmetricAlgorithm.Create();
-            encryptor = __algorithm.CreateEncryptor(key, rgbIV);
-            decryptor = __algorithm.CreateDecryptor(key, rgbIV);
+            algorithm = SymmetricAlgorithm.Create();
+            encryptor = algorithm.CreateEncryptor(key, rgbIV);
+            decryptor = algorithm.CreateDecryptor(key, rgbIV);
 
         }
 

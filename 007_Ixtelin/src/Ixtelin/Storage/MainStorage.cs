@@ -182,13 +182,13 @@ namespace Ixtelin.Storage
         {
             TosResponse tosResponse = MiscRestUtility.GetIxtelinTOSFromEden(tosFormat, this, scope);
 
-            GetTosResponse getTost = new GetTosResponse(tosFormat);
+            GetTosResponse getTosResponse = new GetTosResponse(tosFormat);
 
             if (tosResponse != null)
             {
-                getTost.ConsentToken = tosResponse.ConsentToken;
-                getTost.HasException = tosResponse.HasException;
-                getTost.ErrorMessage = tosResponse.ErrorMessage;
+                getTosResponse.ConsentToken = tosResponse.ConsentToken;
+                getTosResponse.HasException = tosResponse.HasException;
+                getTosResponse.ErrorMessage = tosResponse.ErrorMessage;
                 if (tosResponse.TosContent != null)
                 {
                     // The count advances for every entry, even one with an empty url, so file
@@ -199,14 +199,14 @@ namespace Ixtelin.Storage
                     {
                         // Every entry must have both "read" and "url" keys. A missing key throws,
                         // and nothing in this method catches it.
-                        getTost.ReadTokens.Add(content["read"]);
+                        getTosResponse.ReadTokens.Add(content["read"]);
 
                         if (tosFormat == TosFormat.FileDownload)
                         {
                             // The url is added even when empty, so ConsentUrls stays the same
                             // length as ReadTokens, while ConsentFiles and HTMLFiles may be
                             // shorter.
-                            getTost.ConsentUrls.Add(content["url"]);
+                            getTosResponse.ConsentUrls.Add(content["url"]);
                             logger.Info("entire tos consent url : {0}", new object[] { content["url"] });
                         }
 
@@ -214,11 +214,11 @@ namespace Ixtelin.Storage
                         {
                             if (tosFormat == TosFormat.FileDownload)
                             {
-                                getTost.ConsentFiles.Add(MiscRestUtility.GetConsentFileFromUrl(this, content["url"]));
+                                getTosResponse.ConsentFiles.Add(MiscRestUtility.GetConsentFileFromUrl(this, content["url"]));
                             }
                             else
                             {
-                                getTost.HTMLFiles.Add(DownloadTosFile(content["url"], count));
+                                getTosResponse.HTMLFiles.Add(DownloadTosFile(content["url"], count));
                             }
 
                         }
@@ -228,7 +228,7 @@ namespace Ixtelin.Storage
                 }
             }
 
-            return getTost;
+            return getTosResponse;
         }
 
         private String DownloadTosFile(String url, int index)

@@ -29,25 +29,25 @@ namespace Ixtelin.Storage
         /// <param name="fixPermissions">If true, will attempt to fix permissions and try again when writing to a priviledged directory</param>
         public static void WriteAllText(string filename, string text, bool fixPermissions = true)
         {
-            string temp = null; // so it stays in scope
+            string backup = null; // so it stays in scope
             try
             {
                 // Write to a temporary file first.
                 string dest = filename + "." + "temp";
-                // If the old backup cannot be deleted, temp becomes null and Replace then keeps no
-                // backup copy.
-                temp = filename + "." + "backup";
+                // If the old backup cannot be deleted, backup becomes null and Replace then keeps
+                // no backup copy.
+                backup = filename + "." + "backup";
                 File.WriteAllText(dest, text);
                 // Delete the backup file, if it exists
-                try { File.Delete(temp); }
-                catch (Exception) { temp = null; }
+                try { File.Delete(backup); }
+                catch (Exception) { backup = null; }
                 
                 // If the destination file already exists, replace it, otherwise simply copy
                 if (File.Exists(filename))
                 {
                     // Replace moves the temp file over the target and renames the old target to
                     // the backup name in one call.
-                    File.Replace(dest, filename, temp);
+                    File.Replace(dest, filename, backup);
                 }
                 else
                 {
@@ -56,7 +56,7 @@ namespace Ixtelin.Storage
                     File.Copy(dest, filename, true);
                 }
                 // Remove the leftover files
-                try { File.Delete(temp); }
+                try { File.Delete(backup); }
                 catch (Exception) { }
 
                 try { File.Delete(dest); }
@@ -78,28 +78,28 @@ namespace Ixtelin.Storage
 
         public static void WriteAllBytes(string filename, byte[] bytes, bool fixPermissions = true)
         {
-            string temp = null; // so it stays in scope
+            string backup = null; // so it stays in scope
             try
             {
                 // Write to a temporary file first.
                 string dest = filename + "." + "temp";
-                temp = filename + "." + "backup";
+                backup = filename + "." + "backup";
                 File.WriteAllBytes(dest, bytes);
                 // Delete the backup file, if it exists
-                try { File.Delete(temp); }
-                catch (Exception) { temp = null; }
+                try { File.Delete(backup); }
+                catch (Exception) { backup = null; }
 
                 // If the destination file already exists, replace it, otherwise simply copy
                 if (File.Exists(filename))
                 {
-                    File.Replace(dest, filename, temp);
+                    File.Replace(dest, filename, backup);
                 }
                 else
                 {
                     File.Copy(dest, filename, true);
                 }
                 // Remove the leftover files
-                try { File.Delete(temp); }
+                try { File.Delete(backup); }
                 catch (Exception) { }
 
                 try { File.Delete(dest); }
@@ -128,21 +128,21 @@ namespace Ixtelin.Storage
                 string dest = filename + "." + "temp";
                 File.WriteAllLines(dest, lines);
                 // Delete the backup file, if it exists
-                string temp = filename + "." + "backup";
-                try { File.Delete(temp); }
-                catch (Exception) { temp = null; }
+                string backup = filename + "." + "backup";
+                try { File.Delete(backup); }
+                catch (Exception) { backup = null; }
 
                 // If the destination file already exists, replace it, otherwise simply copy
                 if (File.Exists(filename))
                 {
-                    File.Replace(dest, filename, temp);
+                    File.Replace(dest, filename, backup);
                 }
                 else
                 {
                     File.Copy(dest, filename, true);
                 }
                 // Remove the leftover files
-                try { File.Delete(temp); }
+                try { File.Delete(backup); }
                 catch (Exception) { }
 
                 try { File.Delete(dest); }

@@ -114,7 +114,7 @@ namespace Ixtelin.Storage.COPProtocol
             // Add the request for EmilyServer Device Info
             var COPRequest = new COPRequest(COPEndPoint.DeviceInfoGet, COPAction.POST);
 
-            var locale = Singleton<MainStorage>.Instance.Project.ToString();
+            var currentProject = Singleton<MainStorage>.Instance.Project.ToString();
 
             // Append the request body
             COPRequest.RequestData = new XDocument(
@@ -1483,11 +1483,11 @@ namespace Ixtelin.Storage.COPProtocol
 
             // Descendants matches at any depth, so the children of every element with this name
             // are taken, not only the first. An input without such elements adds nothing.
-            var variable = from e in userInfoData.Descendants(StringResolver(2460)).Elements()
-                           where !(ExcludedNames.Contains(e.Name.LocalName.ToLower(CultureInfo.InvariantCulture)))
-                           select e;
+            var userInfoElements = from e in userInfoData.Descendants(StringResolver(2460)).Elements()
+                                   where !(ExcludedNames.Contains(e.Name.LocalName.ToLower(CultureInfo.InvariantCulture)))
+                                   select e;
 
-            foreach (var childNode in variable)
+            foreach (var childNode in userInfoElements)
             {
                 // XContainer.Add clones an element that already has a parent, so userInfoData
                 // keeps its children. The query above is lazy and is evaluated by this loop.
