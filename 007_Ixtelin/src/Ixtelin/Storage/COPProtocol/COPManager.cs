@@ -737,9 +737,8 @@ namespace Ixtelin.Storage.COPProtocol
             // Add the request for EmilyServer Update Product
             var COPRequest = new COPRequest(COPEndPoint.ProductGet, COPAction.POST);
 
-            // Casting to object forces a reference comparison and bypasses any == operator
-            // Platform may define. A null platform means the current machine's.
-            if ((object)platform == null)
+            // A null platform means the current machine's.
+            if (platform == null)
             {
                 platform = Singleton<SystemInfo>.Instance.toPlatform();
             }
@@ -765,9 +764,8 @@ namespace Ixtelin.Storage.COPProtocol
             // Add the request for EmilyServer Update Product
             var COPRequest = new COPRequest(COPEndPoint.ProductGetWithHash, COPAction.POST, endpointHash);
 
-            // Same reference test as in GetProductRequest; a null platform means the current
-            // machine's.
-            if ((object)platform == null)
+            // As in GetProductRequest, a null platform means the current machine's.
+            if (platform == null)
             {
                 platform = Singleton<SystemInfo>.Instance.toPlatform();
             }
@@ -1002,7 +1000,7 @@ namespace Ixtelin.Storage.COPProtocol
 
             foreach (var providerItem in providerInfo)
             {
-                if (((object)(providerItem) != (null)))
+                if (providerItem != null)
                 {
                     var providerTag = GetProviderTag(providerItem.Provider);
 
@@ -1248,9 +1246,8 @@ namespace Ixtelin.Storage.COPProtocol
 
             #region krn/query/s_list/s
 
-            // Same reference test as in GetProductRequest; a null platform means the current
-            // machine's.
-            if ((object)platform == null)
+            // As in GetProductRequest, a null platform means the current machine's.
+            if (platform == null)
             {
                 platform = Singleton<SystemInfo>.Instance.toPlatform();
             }
@@ -1278,7 +1275,7 @@ namespace Ixtelin.Storage.COPProtocol
                 // The group goes into the upper 16 bits and PID is added on top. PGID 2 with PID
                 // 0x0043 gives 0x00020043 = 131139. The shift is done on uint, so only the low 16
                 // bits of PGID survive.
-                uint productId = ((uint)device.PGID << 16) + device.PID;
+                uint productId = (device.PGID << 16) + device.PID;
 
                 // The XPath must select the device list built just above. If it selects nothing,
                 // XPathSelectElement returns null and Add throws NullReferenceException.
@@ -1306,7 +1303,7 @@ namespace Ixtelin.Storage.COPProtocol
 
             #region krn/query/s_list/s
 
-            if ((object)platform == null)
+            if (platform == null)
             {
                 platform = Singleton<SystemInfo>.Instance.toPlatform();
             }
@@ -1339,9 +1336,8 @@ namespace Ixtelin.Storage.COPProtocol
 
             #region krn/query/s_list/s
 
-            // Same reference test as in GetProductRequest; a null platform means the current
-            // machine's.
-            if ((object)platform == null)
+            // As in GetProductRequest, a null platform means the current machine's.
+            if (platform == null)
             {
                 platform = Singleton<SystemInfo>.Instance.toPlatform();
             }
@@ -1365,7 +1361,7 @@ namespace Ixtelin.Storage.COPProtocol
             if (device.PGID > 0)
             {
                 // Same packing as above: PGID 2 with PID 0x0043 gives 131139.
-                uint productId = ((uint)device.PGID << 16) + device.PID;
+                uint productId = (device.PGID << 16) + device.PID;
 
                 COPRequest.RequestData.XPathSelectElement(StringResolver(13613)).Add(
                     new XElement(StringResolver(5328),
@@ -1391,9 +1387,8 @@ namespace Ixtelin.Storage.COPProtocol
 
             #region krn/query/s_list/s
 
-            // Same reference test as in GetProductRequest; a null platform means the current
-            // machine's.
-            if ((object)platform == null)
+            // As in GetProductRequest, a null platform means the current machine's.
+            if (platform == null)
             {
                 platform = Singleton<SystemInfo>.Instance.toPlatform();
             }
@@ -1587,24 +1582,24 @@ namespace Ixtelin.Storage.COPProtocol
                             )
                         );
 
-            if ((object)fileRequest.UserInfo != (null))
+            if (fileRequest.UserInfo != null)
             {
                 COPRequest.RequestData.Element(StringResolver(2455)).Element(StringResolver(2460)).Add(fileRequest.UserInfo);
             }
 
-            if ((object)fileRequest.PlatformList != (null))
+            if (fileRequest.PlatformList != null)
             {
                 COPRequest.RequestData.Element(StringResolver(2455)).Add(fileRequest.PlatformList);
             }
 
             // Device info
-            if ((object)fileRequest.DeviceList != (null))
+            if (fileRequest.DeviceList != null)
             {
                 COPRequest.RequestData.Element(StringResolver(2455)).Add(fileRequest.DeviceList);
             }
 
             // Item entry
-            if ((object)fileRequest.ItemList != (null))
+            if (fileRequest.ItemList != null)
             {
                 COPRequest.RequestData.Element(StringResolver(2455)).Add(fileRequest.ItemList);
             }
@@ -1639,7 +1634,7 @@ namespace Ixtelin.Storage.COPProtocol
             // system_info
             {
                 var current = COPRequest.RequestData.Element(StringResolver(2455)).Element(StringResolver(37347));
-                if ((object)platform != (null))
+                if (platform != null)
                 {
                     current.Add(new XElement(StringResolver(37377),
                                         new XElement(StringResolver(37390), platform.OS),
@@ -1742,7 +1737,7 @@ namespace Ixtelin.Storage.COPProtocol
             // system_info
             {
                 var current = COPRequest.RequestData.Element(StringResolver(2455)).Element(StringResolver(37347));
-                if ((object)platform != (null))
+                if (platform != null)
                 {
                     current.Add(new XElement(StringResolver(37377),
                                         new XElement(StringResolver(37390), platform.OS),
@@ -1826,7 +1821,7 @@ namespace Ixtelin.Storage.COPProtocol
 
             {
                 var current = COPRequest.RequestData.Element(StringResolver(2455)).Element(StringResolver(37347));
-                if ((object)platform != (null))
+                if (platform != null)
                 {
                     current.Add(new XElement(StringResolver(37377),
                                         new XElement(StringResolver(37390), platform.OS),

@@ -115,7 +115,7 @@ namespace Ixtelin.Storage.QueryDevice
             DeviceInfo device = GetAttachedRzDevice(strVid, strPid);
             if (device != null)
             {
-                real_pid = (uint)device.DeviceDescriptor.bcdDevice;
+                real_pid = device.DeviceDescriptor.bcdDevice;
                 result = true;
             }
             return result;
@@ -168,7 +168,7 @@ namespace Ixtelin.Storage.QueryDevice
                     }
                     // This second test formats the device's own PID and VID, so a caller may pass
                     // either the bare form or the formatted form.
-                    if (string.Equals(string.Format(StringResolver(34425), (object)devices[i].PID), strPid) && string.Equals(string.Format(StringResolver(34407), (object)devices[i].VID), strVid))
+                    if (string.Equals(string.Format(StringResolver(34425), devices[i].PID), strPid) && string.Equals(string.Format(StringResolver(34407), devices[i].VID), strVid))
                     {
                         found = devices[i];
                         break;
