@@ -165,8 +165,7 @@ namespace Ixtelin.Storage
                 string httpGetResponse = HttpWebResponseUtility.CreateGetHttpResponse(headers, NewsLetterConsentUrl);
                 logger.Info("GetNewsLetterStatus Response Json => {0}", new object[] { httpGetResponse });
 
-                NewsletterConsentResponse newsletterConsentResponse = JsonConvert.DeserializeObject<NewsletterConsentResponse>(httpGetResponse);
-                return newsletterConsentResponse;
+                return JsonConvert.DeserializeObject<NewsletterConsentResponse>(httpGetResponse);
             }
             catch (Exception ex)
             {

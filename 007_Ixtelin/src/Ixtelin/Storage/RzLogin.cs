@@ -54,8 +54,7 @@ namespace Ixtelin.Storage
 
         public LoginResponse Login(string password)
         {
-            LoginResponse response = Singleton<MainStorage>.Instance.Login(password, this);
-            return response;
+            return Singleton<MainStorage>.Instance.Login(password, this);
         }
 
         public void Save()

@@ -197,8 +197,7 @@ namespace Ixtelin.Storage
 
         internal RzLogin findLogin(string username)
         {
-            RzLogin login = AllLogins.FirstOrDefault( e => e.UserName.Base64ToChar() == username.Base64ToChar() );
-            return login;
+            return AllLogins.FirstOrDefault( e => e.UserName.Base64ToChar() == username.Base64ToChar() );
         }
 
         internal RzLogin lastLogin
@@ -215,8 +214,7 @@ namespace Ixtelin.Storage
             get
             {
                 RzLogin login = lastLogin;
-                bool result = login == null ? false : login.StayLoggedIn;
-                return result;
+                return login == null ? false : login.StayLoggedIn;
             }
         }
 

@@ -1566,10 +1566,8 @@ namespace Ixtelin.Storage.COPProtocol
         /// </summary>
         public COPRequest GetRegisterWarrantyCommand(COPEndPoint endPoint, IxtelinUser user, WarrantyFileRequest fileRequest)
         {
-            var requestEndpoint = endPoint;
-
             // Add the request for EmilyServer Warranty URL
-            var COPRequest = new COPRequest(requestEndpoint, COPAction.POST);
+            var COPRequest = new COPRequest(endPoint, COPAction.POST);
 
             // Append the request body
             COPRequest.RequestData = new XDocument(
