@@ -141,12 +141,12 @@ namespace Ixtelin.Storage.COPProtocol
         public COPRequest GetDevicePluginRequest(IxtelinUser user, List<IxtelinPlugin> pluginList)
         {
             // Plugin and unplug share one builder and differ only in the endpoint.
-            return CreatePluginRequest(COPEndPoint.DevicePluginGet, user, pluginList); /* 10 */
+            return CreatePluginRequest(COPEndPoint.DevicePluginGet, user, pluginList);
         }
 
         public COPRequest GetDeviceUnplugRequest(IxtelinUser user, List<IxtelinPlugin> pluginList)
         {
-            return CreatePluginRequest(COPEndPoint.DevicePluginDelete, user, pluginList); /* 11 */
+            return CreatePluginRequest(COPEndPoint.DevicePluginDelete, user, pluginList);
         }
 
         /// <summary>
@@ -156,12 +156,12 @@ namespace Ixtelin.Storage.COPProtocol
         /// </summary>
         public COPRequest GetDevicePluginRequest(IxtelinUser user, IEnumerable<RzDevice> deviceList)
         {
-            return NativeMethods.BuildDevicePluginRequest(deviceList, user, this, COPEndPoint.DevicePluginGet); /* 10 */
+            return NativeMethods.BuildDevicePluginRequest(deviceList, user, this, COPEndPoint.DevicePluginGet);
         }
 
         public COPRequest GetDeviceUnplugRequest(IxtelinUser user, IEnumerable<RzDevice> deviceList)
         {
-            return NativeMethods.BuildDevicePluginRequest(deviceList, user, this, COPEndPoint.DevicePluginDelete); /* 11 */
+            return NativeMethods.BuildDevicePluginRequest(deviceList, user, this, COPEndPoint.DevicePluginDelete);
         }
 
         public COPRequest GetLoginRequestEx(LoginRequestEx request)
@@ -977,7 +977,7 @@ namespace Ixtelin.Storage.COPProtocol
         public COPRequest GetSearchPutRequest(IxtelinUser user, List<ProviderInfo> providerInfo)
         {
             // Add the request
-            var COPRequest = new COPRequest(COPEndPoint.SearchPut /* 16 */, COPAction.POST /* 1 */);
+            var COPRequest = new COPRequest(COPEndPoint.SearchPut, COPAction.POST);
 
             MainStorage mainStorage = Singleton<MainStorage>.Instance;
 
@@ -1027,7 +1027,7 @@ namespace Ixtelin.Storage.COPProtocol
         public COPRequest GetSearchGetRequest(IxtelinUser user, List<string> providerIds, Provider provider)
         {
             // Add the request
-            var COPRequest = new COPRequest(COPEndPoint.SearchGet /* 17 */, COPAction.POST /* 1 */);
+            var COPRequest = new COPRequest(COPEndPoint.SearchGet, COPAction.POST);
 
             MainStorage mainStorage = Singleton<MainStorage>.Instance;
 
@@ -1419,7 +1419,7 @@ namespace Ixtelin.Storage.COPProtocol
         public COPRequest GetTokenRequest(string uuid, string accessToken)
         {
             // Add the request for EmilyServer Token
-            var COPRequest = new COPRequest(COPEndPoint.TokenGet /* 33 */, COPAction.POST /* 1 */);
+            var COPRequest = new COPRequest(COPEndPoint.TokenGet, COPAction.POST);
 
             // Append the request body
             COPRequest.RequestData = new XDocument(
@@ -1439,7 +1439,7 @@ namespace Ixtelin.Storage.COPProtocol
         public COPRequest GetUserInfoRequest(IxtelinUser currentUser)
         {
             // Add the request
-            var COPRequest = new COPRequest(COPEndPoint.UserInfoGet /* 4 */, COPAction.POST /* 1 */);
+            var COPRequest = new COPRequest(COPEndPoint.UserInfoGet, COPAction.POST);
 
             // Append the request body
             COPRequest.RequestData = new XDocument(
@@ -1459,7 +1459,7 @@ namespace Ixtelin.Storage.COPProtocol
         public COPRequest PutUserInfoRequest(IxtelinUser currentUser, XDocument userInfoData)
         {
             // Add the request
-            var COPRequest = new COPRequest(COPEndPoint.UserInfoPut /* 5 */, COPAction.POST /* 1 */);
+            var COPRequest = new COPRequest(COPEndPoint.UserInfoPut, COPAction.POST);
 
             // Append the request body
             COPRequest.RequestData = new XDocument(
@@ -1496,7 +1496,7 @@ namespace Ixtelin.Storage.COPProtocol
         public COPRequest PutUserInfoRequest(IxtelinUser currentUser, NameValueCollection userInfoData)
         {
             // Add the request
-            var COPRequest = new COPRequest(COPEndPoint.UserInfoPut /* 5 */, COPAction.POST /* 1 */);
+            var COPRequest = new COPRequest(COPEndPoint.UserInfoPut, COPAction.POST);
 
             // Append the request body
             COPRequest.RequestData = new XDocument(
@@ -1542,7 +1542,7 @@ namespace Ixtelin.Storage.COPProtocol
         public COPRequest DeleteUserInfoRequest(IxtelinUser currentUser, string profileItem)
         {
             // Add the request
-            var COPRequest = new COPRequest(COPEndPoint.UserInfoDelete /* 6 */, COPAction.POST /* 1 */);
+            var COPRequest = new COPRequest(COPEndPoint.UserInfoDelete, COPAction.POST);
 
             // Append the request body
             COPRequest.RequestData = new XDocument(
@@ -1613,7 +1613,7 @@ namespace Ixtelin.Storage.COPProtocol
         public COPRequest GetRegisterWarrantyGet(IxtelinUser user, WarrantySystem platform, IEnumerable<WarrantyDevice> deviceList, IEnumerable<WarrantyItem> itemList)
         {
             // Add the request for EmilyServer Warranty Get
-            var COPRequest = new COPRequest(COPEndPoint.RegisterWarrantyGet /* 19 */, COPAction.POST /* 1 */);
+            var COPRequest = new COPRequest(COPEndPoint.RegisterWarrantyGet, COPAction.POST);
 
             // Append the request body
             COPRequest.RequestData = new XDocument(
@@ -1693,7 +1693,7 @@ namespace Ixtelin.Storage.COPProtocol
         public COPRequest GetRegisterWarrantyGet(IxtelinUser user)
         {
             // Add the request for EmilyServer Warranty Get
-            var COPRequest = new COPRequest(COPEndPoint.RegisterWarrantyGet /* 19 */, COPAction.POST /* 1 */);
+            var COPRequest = new COPRequest(COPEndPoint.RegisterWarrantyGet, COPAction.POST);
 
             // Append the request body
             COPRequest.RequestData = new XDocument(
@@ -1716,7 +1716,7 @@ namespace Ixtelin.Storage.COPProtocol
         public COPRequest GetRegisterWarrantyDelete(IxtelinUser user, WarrantySystem platform, IEnumerable<WarrantyDevice> deviceList, IEnumerable<WarrantyItem> itemList)
         {
             // Add the request for EmilyServer Warranty Delete
-            var COPRequest = new COPRequest(COPEndPoint.RegisterWarrantyDelete /* 20 */, COPAction.POST /* 1 */);
+            var COPRequest = new COPRequest(COPEndPoint.RegisterWarrantyDelete, COPAction.POST);
 
             // Append the request body
             COPRequest.RequestData = new XDocument(
@@ -1798,7 +1798,7 @@ namespace Ixtelin.Storage.COPProtocol
         public COPRequest GetRegisterWarrantyPut(IxtelinUser user, userInfo ui, WarrantySystem platform, IEnumerable<WarrantyDevice> deviceList, IEnumerable<WarrantyItem> itemList)
         {
             // Add the request for EmilyServer Warranty Put
-            var COPRequest = new COPRequest(COPEndPoint.RegisterWarrantyPut /* 18 */, COPAction.POST /* 1 */);
+            var COPRequest = new COPRequest(COPEndPoint.RegisterWarrantyPut, COPAction.POST);
 
             // Append the request body
             COPRequest.RequestData = new XDocument(
