@@ -92,7 +92,7 @@ namespace Ixtelin.Storage
 
                     // A period of -1 makes the refresh timer fire once, after the configured
                     // interval, rather than repeatedly.
-                    RefreshTimer.Change(Settings.Instance.RefreshTokenInterval, -1L);
+                    RefreshTimer.Change(Settings.Instance.RefreshTokenInterval, Timeout.Infinite);
 
                     LoginResponse loginResponse = GetLoginResponseForEdenLogin(loginRequestdata.Username, document, true);
 
@@ -118,7 +118,7 @@ namespace Ixtelin.Storage
                 // error code "3801".
                 loginResponse.ResponseCode = 3802;
                 loginResponse.ResponseMessage = EmilyErrorMsg.GetErrorMessage(ex);
-                loginResponse.ErrorCodes = new string[] { "3801" }.ToList();
+                loginResponse.ErrorCodes = new string[] { COPRequest.ServerErrorCode }.ToList();
                 loginResponse.Status = LoginStatus.NotLoggedIn;
                 return loginResponse;
             }
