@@ -852,7 +852,7 @@ namespace Ixtelin.Storage
 			{
 				// The client is dropped rather than returned half-configured, so a non-null return
 				// always means a download was started.
-				logger.Warn(ex, "DownloadFile failed", new object[0]);
+				logger.Warn(ex, "DownloadFile failed");
 				webClient = null;
 			}
 			return webClient;

@@ -163,13 +163,13 @@ namespace Ixtelin.Storage
 
                 // Get HTTP response from URL.
                 string httpGetResponse = HttpWebResponseUtility.CreateGetHttpResponse(headers, NewsLetterConsentUrl);
-                logger.Info("GetNewsLetterStatus Response Json => {0}", new object[] { httpGetResponse });
+                logger.Info("GetNewsLetterStatus Response Json => {0}", httpGetResponse);
 
                 return JsonConvert.DeserializeObject<NewsletterConsentResponse>(httpGetResponse);
             }
             catch (Exception ex)
             {
-                logger.Info("GetNewsLetterStatus Exception with error {0}", new object[] { ex.ToString() });
+                logger.Info("GetNewsLetterStatus Exception with error {0}", ex.ToString());
                 // Unlike GetTOSConsent, failures here carry the error message back to the caller.
                 return new NewsletterConsentResponse() { HasConsent = false, ConsentUrl = string.Empty, Error = EmilyErrorMsg.GetErrorMessage(ex), ErrorType = "Unknown" };
             }
@@ -206,7 +206,7 @@ namespace Ixtelin.Storage
                             // length as ReadTokens, while ConsentFiles and HTMLFiles may be
                             // shorter.
                             getTosResponse.ConsentUrls.Add(content["url"]);
-                            logger.Info("entire tos consent url : {0}", new object[] { content["url"] });
+                            logger.Info("entire tos consent url : {0}", content["url"]);
                         }
 
                         if (!String.IsNullOrEmpty(content["url"]))
@@ -249,12 +249,12 @@ namespace Ixtelin.Storage
                     File.Delete(filePath);
                 }
                 using (System.Net.WebClient client = new System.Net.WebClient()) client.DownloadFile(url, filePath);
-                logger.Info("TOS File Path : {0}", new object[] { filePath });
+                logger.Info("TOS File Path : {0}", filePath);
                 return filePath;
             }
             catch (Exception ex)
             {
-                logger.Info("Error while downloading tos file {0}", new object[] { ex.ToString() });
+                logger.Info("Error while downloading tos file {0}", ex.ToString());
             }
 
             // On failure this returns an empty string, and the caller still adds it to HTMLFiles.
@@ -294,12 +294,12 @@ namespace Ixtelin.Storage
 
                 // Get HTTP response from URL.
                 string httpGetResponse = HttpWebResponseUtility.CreateGetHttpResponse(consentHeaders, url, headers);
-                logger.Info("GetTOSConsent Response Json => {0}", new object[] { httpGetResponse });
+                logger.Info("GetTOSConsent Response Json => {0}", httpGetResponse);
                 return JsonConvert.DeserializeObject<TosConsentResponse>(httpGetResponse);
             }
             catch (Exception ex)
             {
-                logger.Info("GetTOSConsent Exception with error {0}", new object[] { ex.ToString() });
+                logger.Info("GetTOSConsent Exception with error {0}", ex.ToString());
             }
             return new TosConsentResponse() { HasConsent = false, ConsentUrl = string.Empty, Scope = string.Empty };
 
