@@ -100,7 +100,7 @@ namespace Ixtelin.Storage
                     string username = xElement.Element(@"UserName").Value;
                     string remember = rememberNode == null ? @"False" : rememberNode.Value;
 
-                    string data = version == 0 ? dcdv0(xElement.Element(@"Password").Value) : dcdv1(xElement.Element(@"Password").Value);
+                    string data = version == 0 ? DecryptPasswordV0(xElement.Element(@"Password").Value) : DecryptPasswordV1(xElement.Element(@"Password").Value);
 
                     string[] items = data.Split(new char[] { '|' });
                     if (items.Length == 3 && items[1] == "raWin")
@@ -139,7 +139,7 @@ namespace Ixtelin.Storage
         {
         }
 
-        static string dcdv0(string input)
+        static string DecryptPasswordV0(string input)
         {
             string s = string.Empty;
 
@@ -159,7 +159,7 @@ namespace Ixtelin.Storage
             return s;
         }
 
-        static string dcdv1(string input)
+        static string DecryptPasswordV1(string input)
         {
             string s = string.Empty;
 
