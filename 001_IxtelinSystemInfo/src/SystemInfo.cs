@@ -274,13 +274,13 @@ namespace Ixtelin.SystemInfo
         public bool IsChanged(General other)
         {
             // The variable holds "all equal", which is why the method returns its negation.
-            bool changed = this.SystemName.Equals(other.SystemName) &&
+            bool unchanged = this.SystemName.Equals(other.SystemName) &&
                 this.SystemSerialNumber.Equals(other.SystemSerialNumber) &&
                 this.SystemManufacturer.Equals(other.SystemManufacturer) &&
                 this.SystemModel.Equals(other.SystemModel) &&
                 this.SystemType.Equals(other.SystemType);
 
-            return !changed;
+            return !unchanged;
         }
     }
 
@@ -334,11 +334,11 @@ namespace Ixtelin.SystemInfo
         public bool IsChanged(OSInfo other)
         {
             // The variable holds "all equal"; the negation below turns it into "changed".
-            bool changed = this.OSName.Equals(other.OSName) &&
+            bool unchanged = this.OSName.Equals(other.OSName) &&
                 this.OSVersion.Equals(other.OSVersion) &&
                 this.OSManufacturer.Equals(other.OSManufacturer);
 
-            return !changed;
+            return !unchanged;
         }
     }
 
@@ -404,12 +404,12 @@ namespace Ixtelin.SystemInfo
         public bool IsChanged(ProcessorInfo other)
         {
             // The variable holds "all equal"; the method returns its negation.
-            bool changed = this.ProcessorName.Equals(other.ProcessorName) &&
+            bool unchanged = this.ProcessorName.Equals(other.ProcessorName) &&
                 this.ProcessorType.Equals(other.ProcessorType) &&
                 this.ProcessorSpeed.Equals(other.ProcessorSpeed) &&
                 this.ProcessorSpeedUnit.Equals(other.ProcessorSpeedUnit);
 
-            return !changed;
+            return !unchanged;
         }
     }
 
@@ -511,7 +511,7 @@ namespace Ixtelin.SystemInfo
         public bool IsChanged(GraphicsProcessorInfo other)
         {
             // The variable holds "all equal"; the method returns its negation.
-            bool changed = this.GraphicsProcessorName.Equals(other.GraphicsProcessorName) &&
+            bool unchanged = this.GraphicsProcessorName.Equals(other.GraphicsProcessorName) &&
                 this.GraphicsProcessorType.Equals(other.GraphicsProcessorType) &&
                 this.GraphicsMaxRefreshRate.Equals(other.GraphicsMaxRefreshRate) &&
                 this.GraphicsMinRefreshRate.Equals(other.GraphicsMinRefreshRate) &&
@@ -519,7 +519,7 @@ namespace Ixtelin.SystemInfo
                 this.GraphicsRefreshRateUnit.Equals(other.GraphicsRefreshRateUnit) &&
                 this.GraphicsDriverVersion.Equals(other.GraphicsDriverVersion);
 
-            return !changed;
+            return !unchanged;
         }
     }
 
@@ -623,13 +623,13 @@ namespace Ixtelin.SystemInfo
         public bool IsChanged(MemoryInfo other)
         {
             // The variable holds "all equal"; the method returns its negation.
-            bool changed = this.PhysicalMemoryType.Equals(other.PhysicalMemoryType) &&
+            bool unchanged = this.PhysicalMemoryType.Equals(other.PhysicalMemoryType) &&
                 this.InstalledPhysicalMemory.Equals(other.InstalledPhysicalMemory) &&
                 this.TotalPhysicalMemory.Equals(other.TotalPhysicalMemory) &&
                 this.TotalVirtualMemory.Equals(other.TotalVirtualMemory) &&
                 this.MemoryUnit.Equals(other.MemoryUnit);
 
-            return !changed;
+            return !unchanged;
         }
     }
 }

@@ -25,7 +25,7 @@ namespace Ixtelin.SystemInfo
         /// Subscribes to login completion before the first start, so a login that ends during the
         /// initial pass still reaches start. start ignores that call while a pass is running.
         /// </summary>
-        public override void Init(IModuleController controller, ModuleInfo ModuleInfo)
+        public override void Init(IModuleController controller, ModuleInfo moduleInfo)
         {
             Singleton<MainStorage>.Instance.LoginComplete += new LoginComplete(EmilyLoginComplete);
             start();
@@ -106,9 +106,9 @@ namespace Ixtelin.SystemInfo
 
                 // Delays the work by 10 seconds after start. Example: with TickCount at 5000, the
                 // loop runs until TickCount reaches 15000.
-                int waitCount = Environment.TickCount + (10 * 1000);
+                int waitEndTick = Environment.TickCount + (10 * 1000);
                 // Exits the wait early if shutdown is requested.
-                while (keepRunning && (Environment.TickCount < waitCount))
+                while (keepRunning && (Environment.TickCount < waitEndTick))
                 {
                     Thread.Sleep(100);
                 }
@@ -165,13 +165,13 @@ namespace Ixtelin.SystemInfo
                     return;
                 }
 
-                SystemInfo newSysInfo2 = SystemInfo.Query();
+                SystemInfo currentSysInfo = SystemInfo.Query();
                 // The fresh snapshot is the receiver, so its fully queried sections are compared
                 // against the stored ones.
-                if (newSysInfo2.IsChanged(oldSysInfo))
+                if (currentSysInfo.IsChanged(oldSysInfo))
                 {
                     _logger.Debug("SystemInfo::{0} - found - has changes", systemid);
-                    newSysInfo2.Save();
+                    currentSysInfo.Save();
                     return;
                 }
                 _logger.Debug("SystemInfo::{0} - found - no changes", systemid);
