@@ -192,8 +192,7 @@ namespace Ixtelin.SystemInfo
         /// </summary>
         public static SystemInfo LoadLocal(string filename)
         {
-            SystemInfo sysInfo = LoadObject(typeof(SystemInfo), SystemInfoSpec, filename + XMLFILEEXT) as SystemInfo;
-            return sysInfo;
+            return LoadObject(typeof(SystemInfo), SystemInfoSpec, filename + XMLFILEEXT) as SystemInfo;
         }
         
     }
