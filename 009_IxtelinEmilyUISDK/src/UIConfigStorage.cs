@@ -125,10 +125,10 @@ namespace Ixtelin.Emily.UISDK
             return uiConfig;
         }
 
-        static bool VerifyDeviceFolder(DirectoryInfo d)
+        static bool VerifyDeviceFolder(DirectoryInfo deviceDirInfo)
         {
             // Builds the path with a backslash separator, so it assumes Windows paths.
-            string deviceInfoFile = d.FullName + @"\" + _deviceInfoFileName;
+            string deviceInfoFile = deviceDirInfo.FullName + @"\" + _deviceInfoFileName;
             if ( !File.Exists(deviceInfoFile))
             {
                 return false;
@@ -136,7 +136,7 @@ namespace Ixtelin.Emily.UISDK
 
             // The description file alone is not enough; at least one more file is expected beside
             // it.
-            if ( d.GetFiles().Count() < 2)
+            if ( deviceDirInfo.GetFiles().Count() < 2)
             {
                 return false;
             }
