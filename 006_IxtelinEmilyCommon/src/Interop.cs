@@ -184,14 +184,13 @@ namespace Ixtelin.Emily.Common
 
         #region Utilities
         /// <summary>
-        /// Returns the upper 16 bits of a message parameter. VK_SHIFT is 0x10, so the shift is 16
-        /// bits. For example, 0x00050003 gives 5. The mask drops sign-extended bits when the value
-        /// is negative.
+        /// Returns the upper 16 bits of a message parameter. For example, 0x00050003 gives 5. The
+        /// mask drops sign-extended bits when the value is negative.
         /// </summary>
         internal static uint GetHiword(int doubleWord)
         {
             //((DWORD)(l) >> 16) & 0xffff
-            return (uint)((doubleWord >> Interop.VK_SHIFT) & 0xffff);
+            return (uint)((doubleWord >> 16) & 0xffff);
         }
 
         /// <summary>
