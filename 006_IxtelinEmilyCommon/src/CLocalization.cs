@@ -105,11 +105,11 @@ namespace Ixtelin.Emily.Common
 
             try
             {
-                string uninstallKey = Settings.Default.LocalizerRegistryKey;
+                string productKey = Settings.Default.LocalizerRegistryKey;
 
                 // Get the localizer reg key
                 String localizerRegistryKey = Environment.Is64BitOperatingSystem ? localizerRegistryKey_64 : localizerRegistryKey_32;
-                String localizerKey = String.Format(localizerRegistryKey, uninstallKey);
+                String localizerKey = String.Format(localizerRegistryKey, productKey);
                 _logger.Info(String.Format("Localizer reg key is: {0}", localizerKey));
                 // Get CurLang from registry
                 RegistryKey key = Registry.LocalMachine.OpenSubKey(localizerKey);

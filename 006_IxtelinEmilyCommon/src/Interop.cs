@@ -254,8 +254,8 @@ namespace Ixtelin.Emily.Common
                     // GetProcAddress is imported with CharSet.Ansi.
                     Encoding encoding = Encoding.GetEncoding(1252);
                     var nativeInitialize = "nativeInitialize";
-                    byte[] _notificationBytes = encoding.GetBytes(nativeInitialize);
-                    IntPtr initAddress = Interop.GetProcAddress(nativePtr, encoding.GetString(_notificationBytes));
+                    byte[] exportNameBytes = encoding.GetBytes(nativeInitialize);
+                    IntPtr initAddress = Interop.GetProcAddress(nativePtr, encoding.GetString(exportNameBytes));
                     if (IntPtr.Zero != initAddress)
                     {
                         // give me a type please
@@ -293,8 +293,8 @@ namespace Ixtelin.Emily.Common
                 {
                     Encoding encoding = Encoding.GetEncoding(1252);
                     var nativeTerminate = "nativeTerminate";
-                    byte[] _notificationBytes = encoding.GetBytes(nativeTerminate);
-                    IntPtr termAddress = Interop.GetProcAddress(nativePtr, encoding.GetString(_notificationBytes));
+                    byte[] exportNameBytes = encoding.GetBytes(nativeTerminate);
+                    IntPtr termAddress = Interop.GetProcAddress(nativePtr, encoding.GetString(exportNameBytes));
                     if (IntPtr.Zero != termAddress)
                     {
                         NativeTerminateInvoker delInvoker = (NativeTerminateInvoker)Marshal.GetDelegateForFunctionPointer(termAddress, typeof(NativeTerminateInvoker));
@@ -335,12 +335,12 @@ namespace Ixtelin.Emily.Common
                 {
                     Encoding encoding = Encoding.GetEncoding(1252);
                     var nativeUIOpen = "nativeUIOpen";
-                    byte[] _notificationBytes = encoding.GetBytes(nativeUIOpen);
-                    IntPtr initAddress = Interop.GetProcAddress(nativePtr, encoding.GetString(_notificationBytes));
-                    if (IntPtr.Zero != initAddress)
+                    byte[] exportNameBytes = encoding.GetBytes(nativeUIOpen);
+                    IntPtr openAddress = Interop.GetProcAddress(nativePtr, encoding.GetString(exportNameBytes));
+                    if (IntPtr.Zero != openAddress)
                     {
                         // give me a type please
-                        NativeUIOpenInvoker delInvoker = (NativeUIOpenInvoker)Marshal.GetDelegateForFunctionPointer(initAddress, typeof(NativeUIOpenInvoker));
+                        NativeUIOpenInvoker delInvoker = (NativeUIOpenInvoker)Marshal.GetDelegateForFunctionPointer(openAddress, typeof(NativeUIOpenInvoker));
 
                         // ok call!
                         Debug.WriteLine(String.Format("{0}: Calling nativeUIOpen with VID {1}  and PID {2}.", MethodInfo.GetCurrentMethod().Name, vid, pid));
@@ -435,16 +435,16 @@ namespace Ixtelin.Emily.Common
                     if (null != type)
                     {
 
-                        var test = (IFirmwareVersion)System.Runtime.InteropServices.Marshal.GetTypedObjectForIUnknown(
+                        var firmwareVersion = (IFirmwareVersion)System.Runtime.InteropServices.Marshal.GetTypedObjectForIUnknown(
                                                           iUnknown, type);
                         //Make sure it is valid (Keyboard, Mouse, and some of our hubs)
-                        if (test != null)
+                        if (firmwareVersion != null)
                         {
 
                             Byte pointerDPI = 0;
 
                             // The fourth value returned is read and discarded.
-                            test.GetFirmwareVersion(out major, out minor, out internalV, out pointerDPI);
+                            firmwareVersion.GetFirmwareVersion(out major, out minor, out internalV, out pointerDPI);
                             success = true;
 
                         }
@@ -532,8 +532,8 @@ namespace Ixtelin.Emily.Common
                     {
                         Encoding encoding = Encoding.GetEncoding(1252);
                         string notificationEventNameDll = functionName;   
-                        byte[] _notificationBytes = encoding.GetBytes(notificationEventNameDll);
-                        funcPtr = Interop.GetProcAddress(hLib, encoding.GetString(_notificationBytes));
+                        byte[] exportNameBytes = encoding.GetBytes(notificationEventNameDll);
+                        funcPtr = Interop.GetProcAddress(hLib, encoding.GetString(exportNameBytes));
                     }
                 }
                 catch (Exception ex)

@@ -31,10 +31,10 @@ namespace Ixtelin.Emily.Common
         /// </summary>
         public static void Configure(string application, string configname, string logpath)
         {
-            string usernameNoSlash = Environment.UserName;
+            string userName = Environment.UserName;
             log4net.GlobalContext.Properties["LogPath"] = logpath;
             log4net.GlobalContext.Properties["Application"] = application;
-            log4net.GlobalContext.Properties["LogFile"] = string.Format(@"{0}_{1}.txt", application, usernameNoSlash);
+            log4net.GlobalContext.Properties["LogFile"] = string.Format(@"{0}_{1}.txt", application, userName);
 
             string processExeName = Util.GetProcessExeName();
             string path = new FileInfo(processExeName).DirectoryName;

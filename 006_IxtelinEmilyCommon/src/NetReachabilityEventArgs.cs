@@ -8,16 +8,16 @@ namespace Ixtelin.Emily.Common
     /// </summary>
     public class NetReachabilityEventArgs : EventArgs
     {
-        private NetReachability netList;
-        public NetReachabilityEventArgs(NetReachability l)
+        private NetReachability reachability;
+        public NetReachabilityEventArgs(NetReachability reachability)
         {
-            netList = l;
+            this.reachability = reachability;
         }
 
         public NetReachability NetworkInterfaces
         {
-            get { return netList; }
-            set { netList = value; }
+            get { return reachability; }
+            set { reachability = value; }
         }
     }
 }

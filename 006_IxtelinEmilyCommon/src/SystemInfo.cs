@@ -156,12 +156,12 @@ namespace Ixtelin.Emily.Common
             _logger.Debug(@"SystemInfo::systemsn     : {0}", this.SystemSN);
         }
 
-        internal string chkNotEmpty(string input, string setting)
+        internal string chkNotEmpty(string input, string fallback)
         {
 
             // Treats null, empty and whitespace-only input the same, so "   " becomes the fallback
             // value.
-            return (string.IsNullOrEmpty(input)) ? setting  : (input.Trim().Length == 0 ) ? setting : input;
+            return (string.IsNullOrEmpty(input)) ? fallback  : (input.Trim().Length == 0 ) ? fallback : input;
         }
 
         /// <summary>

@@ -132,20 +132,20 @@ namespace Ixtelin.Emily.Common
             // so a bool default round-trips as "True" or "False".
             string retVal = settingDefault.ToString();
 
-            string v = System.Configuration.ConfigurationManager.AppSettings[settingKey];
+            string value = System.Configuration.ConfigurationManager.AppSettings[settingKey];
 
-            if (v == null)
+            if (value == null)
             {
                 // This placeholder is used only in the debug log; when the key is missing, the
                 // value returned is the default.
-                v = @"<none>";
+                value = @"<none>";
             }
             else
             {
-                retVal = v;
+                retVal = value;
             }
 
-            _logger.Debug(@"params {0} {1} {2} {3}", settingKey, settingDefault, v, retVal);
+            _logger.Debug(@"params {0} {1} {2} {3}", settingKey, settingDefault, value, retVal);
 
             return retVal;
         }
@@ -154,11 +154,11 @@ namespace Ixtelin.Emily.Common
         {
             bool retVal = settingDefault;
 
-            string v = getParameter(settingKey, settingDefault);
+            string value = getParameter(settingKey, settingDefault);
 
             // Setting text that will not parse falls back to the default, so a bad config value
             // never throws.
-            if (!bool.TryParse(v, out retVal))
+            if (!bool.TryParse(value, out retVal))
             {
                 retVal = settingDefault;
             }
@@ -170,9 +170,9 @@ namespace Ixtelin.Emily.Common
         {
             int retVal = settingDefault;
 
-            string v = getParameter(settingKey, settingDefault);
+            string value = getParameter(settingKey, settingDefault);
 
-            if (!int.TryParse(v, out retVal))
+            if (!int.TryParse(value, out retVal))
             {
                 retVal = settingDefault;
             }
@@ -242,15 +242,15 @@ namespace Ixtelin.Emily.Common
                     string sDesc = (string)objmc[@"Description"];
                     if (strret == string.Empty)
                     {
-                        bool bipe = (bool)objmc[@"IPEnabled"];
-                        object o = objmc[@"MACAddress"];
-                        if (!bIPEnabled || bipe)
+                        bool adapterIPEnabled = (bool)objmc[@"IPEnabled"];
+                        object macAddress = objmc[@"MACAddress"];
+                        if (!bIPEnabled || adapterIPEnabled)
                         {
                             if (sDesc.IndexOf(@"VPN", 0, StringComparison.InvariantCulture) == -1)
                             {
-                                if (o != null)
+                                if (macAddress != null)
                                 {
-                                    strret = o.ToString();
+                                    strret = macAddress.ToString();
                                 }
                             }
                         }
