@@ -148,8 +148,7 @@ namespace Ixtelin.Emily.Common
             }
             catch (Exception ex)
             {
-                String error = ex.Message;
-                _logger.Error(String.Format("Failed to retrieve Emily UI Language. Error [{0}].", error));
+                _logger.Error(String.Format("Failed to retrieve Emily UI Language. Error [{0}].", ex.Message));
             }
         }
 

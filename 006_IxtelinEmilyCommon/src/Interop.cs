@@ -253,8 +253,7 @@ namespace Ixtelin.Emily.Common
                     // Round-tripping through code page 1252 leaves an ASCII export name unchanged.
                     // GetProcAddress is imported with CharSet.Ansi.
                     Encoding encoding = Encoding.GetEncoding(1252);
-                    var nativeInitialize = "nativeInitialize";
-                    byte[] exportNameBytes = encoding.GetBytes(nativeInitialize);
+                    byte[] exportNameBytes = encoding.GetBytes("nativeInitialize");
                     IntPtr initAddress = Interop.GetProcAddress(nativePtr, encoding.GetString(exportNameBytes));
                     if (IntPtr.Zero != initAddress)
                     {
@@ -292,8 +291,7 @@ namespace Ixtelin.Emily.Common
                 if (IntPtr.Zero != nativePtr)
                 {
                     Encoding encoding = Encoding.GetEncoding(1252);
-                    var nativeTerminate = "nativeTerminate";
-                    byte[] exportNameBytes = encoding.GetBytes(nativeTerminate);
+                    byte[] exportNameBytes = encoding.GetBytes("nativeTerminate");
                     IntPtr termAddress = Interop.GetProcAddress(nativePtr, encoding.GetString(exportNameBytes));
                     if (IntPtr.Zero != termAddress)
                     {
@@ -334,8 +332,7 @@ namespace Ixtelin.Emily.Common
                 if (IntPtr.Zero != nativePtr)
                 {
                     Encoding encoding = Encoding.GetEncoding(1252);
-                    var nativeUIOpen = "nativeUIOpen";
-                    byte[] exportNameBytes = encoding.GetBytes(nativeUIOpen);
+                    byte[] exportNameBytes = encoding.GetBytes("nativeUIOpen");
                     IntPtr openAddress = Interop.GetProcAddress(nativePtr, encoding.GetString(exportNameBytes));
                     if (IntPtr.Zero != openAddress)
                     {
@@ -531,8 +528,7 @@ namespace Ixtelin.Emily.Common
                     if (hLib != IntPtr.Zero)
                     {
                         Encoding encoding = Encoding.GetEncoding(1252);
-                        string notificationEventNameDll = functionName;   
-                        byte[] exportNameBytes = encoding.GetBytes(notificationEventNameDll);
+                        byte[] exportNameBytes = encoding.GetBytes(functionName);
                         funcPtr = Interop.GetProcAddress(hLib, encoding.GetString(exportNameBytes));
                     }
                 }
@@ -689,9 +685,8 @@ namespace Ixtelin.Emily.Common
                     {
                         pDeviceEnum.EnumDevices(deviceIndex++, out pDevice);
                     }
-                    catch (System.Exception e)
+                    catch (System.Exception)
                     {
-                        string exceptionMsg = e.Message;
                     }
 
                     if (pDevice == null)
@@ -869,9 +864,8 @@ namespace Ixtelin.Emily.Common
                     {
                         pDeviceEnum.EnumDevices(deviceIndex++, out pDevice);
                     }
-                    catch (System.Exception e)
+                    catch (System.Exception)
                     {
-                        string exceptionMsg = e.Message;
                     }
 
 

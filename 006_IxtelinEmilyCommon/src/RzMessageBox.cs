@@ -119,9 +119,8 @@ namespace Ixtelin.Emily.Common
                 default:
                     break;
             }
-            DialogResult dr = DialogResult.None;
             // Blocks until a key or button handler sets DialogResult, which closes the modal form.
-            dr = mbox.ShowDialog();
+            DialogResult dr = mbox.ShowDialog();
             dialogResult = DialogResult.Yes == dr;
             mbox.Dispose();
             mbox = null;

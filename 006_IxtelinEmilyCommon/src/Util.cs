@@ -182,10 +182,7 @@ namespace Ixtelin.Emily.Common
 
         public static string GetAppSetting(string settingKey, string settingDefault)
         {
-
-            string retVal =  getParameter(settingKey, settingDefault);
-
-            return retVal;
+            return getParameter(settingKey, settingDefault);
         }
 
 
