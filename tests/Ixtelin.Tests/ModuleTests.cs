@@ -153,7 +153,7 @@ namespace Ixtelin.Tests
             string folder = new StorageSpecification { UserPreference = Storage_UserPreference.PerUser, Project = Storage.Project, ProjectFolder = @"SysDevInfo\SystemInfo" }.FolderName;
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);
-            Start("001_IxtelinSystemInfo");
+            Start("Ixtelin.SystemInfo");
             LogIn();
             Assert.True(WaitFor(() => Logged("SystemInfo::exiting") == 1));
             Assert.Equal(1, Logged("not found, create new"));
@@ -175,7 +175,7 @@ namespace Ixtelin.Tests
             Storage.Logout();
             LogIn(AccountMode.Offline);
             Assert.True(Storage.CurrentUser.OfflineMode);
-            Start("001_IxtelinSystemInfo");
+            Start("Ixtelin.SystemInfo");
             Assert.True(WaitFor(() => Logged("SystemInfo::exiting") == 1));
             Assert.Equal(1, Logged("SystemInfo::Process-Offline mode"));
             Assert.Equal(0, Logged("SystemInfo::" + Snapshot.Query().SystemId + " - "));
