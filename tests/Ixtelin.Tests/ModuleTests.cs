@@ -243,7 +243,7 @@ namespace Ixtelin.Tests
 
             PrepareWoW(wow, "IxtelinNaga/Naga.toc");
             LogIn();
-            Start("004_IxtelinWoWAddOnSyncing");
+            Start("Ixtelin.WoWAddOnSyncing");
             Assert.True(Settled(() => Stored(key) == "NagaSettings = { keys = 12 }"));
             Assert.True(File.Exists(Path.Combine(wow, "Interface", "AddOns", "IxtelinNaga", "Naga.toc")));
 
@@ -268,7 +268,7 @@ namespace Ixtelin.Tests
             string wow = Path.Combine(TestUtil.NewFolder("nowow"), "World of Warcraft");
             PrepareWoW(wow, "IxtelinNaga/Naga.toc");
             LogIn();
-            Start("004_IxtelinWoWAddOnSyncing");
+            Start("Ixtelin.WoWAddOnSyncing");
             Assert.True(WaitFor(() => Logged("DoCheckUserSettings: WoW is installed") == 1));
             module.Shutdown();
             module = null;
@@ -286,7 +286,7 @@ namespace Ixtelin.Tests
             Directory.CreateDirectory(Path.Combine(wow, "Interface", "AddOns"));
             PrepareWoW(wow, "../../Naga.toc");
             LogIn();
-            Start("004_IxtelinWoWAddOnSyncing");
+            Start("Ixtelin.WoWAddOnSyncing");
             Assert.True(WaitFor(() => Logged("Archive entry is outside the destination folder") == 1));
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(wow, "Interface", "AddOns")));
             Assert.False(File.Exists(Path.Combine(wow, "Naga.toc")));
