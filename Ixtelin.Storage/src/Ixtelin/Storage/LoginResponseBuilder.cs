@@ -141,7 +141,7 @@ namespace Ixtelin.Storage
             try
             {
                 AccessTokenResponse response = JsonConvert.DeserializeObject<AccessTokenResponse>(answer);
-                response.ExpirationDate = DateTimeSource.bkv().AddSeconds(response.ExpiresIn);
+                response.ExpirationDate = DateTime.Now.AddSeconds(response.ExpiresIn);
                 return response;
             }
             catch (JsonException ex)

@@ -92,15 +92,4 @@ namespace Ixtelin.Storage
         [JsonIgnore]
         public DateTime ExpirationDate { get; set; }
     }
-
-    /// <summary>
-    /// The clock that token expiry times count from.
-    /// </summary>
-    internal static class DateTimeSource
-    {
-        internal static DateTime bkv()
-        {
-            return DateTime.Now;
-        }
-    }
 }

@@ -64,7 +64,7 @@ namespace Ixtelin.Storage
         // Expiry is fixed when Duration is assigned, so it counts from deserialization time, not
         // from when the server issued the token. Example: expires_in 3600 read at 10:00 gives
         // 11:00. Reading the same token again later moves the expiry.
-        this.ExpirationDate = DateTimeSource.bkv().AddSeconds(value);
+        this.ExpirationDate = DateTime.Now.AddSeconds(value);
         this.duration = value;
       }
     }
